@@ -53,8 +53,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -67,7 +67,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
@@ -195,8 +195,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -209,7 +209,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
                 {
@@ -475,10 +475,10 @@ namespace AttendanceHandlerService
             {
                 objByte = new clsProcessOnByte();
                 encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
 
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 bool vConvert = objByte.ConvertByteToFile(encfile, OrgName, XMLFilePath, f);
                 if (!vConvert)
                 {
@@ -998,8 +998,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -1012,7 +1012,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
@@ -1258,8 +1258,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -1480,8 +1480,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -1494,7 +1494,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
                 {
@@ -1778,8 +1778,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -1792,7 +1792,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
@@ -1940,8 +1940,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -2466,8 +2466,8 @@ namespace AttendanceHandlerService
                         vErrFlag = true;
                     return vErrLog;
                 }
-                OrgName = HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -2482,7 +2482,7 @@ namespace AttendanceHandlerService
                 }
 
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
                 {
@@ -2983,9 +2983,9 @@ namespace AttendanceHandlerService
             {
                 objByte = new clsProcessOnByte();
                 encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 bool vConvert = objByte.ConvertByteToFile(encfile, OrgName, XMLFilePath, f);
                 if (!vConvert)
                 {
@@ -3182,9 +3182,9 @@ namespace AttendanceHandlerService
             {
                 objByte = new clsProcessOnByte();
                 encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 bool vConvert = objByte.ConvertByteToFile(encfile, OrgName, XMLFilePath, f);
                 if (!vConvert)
                 {
@@ -3514,8 +3514,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -3528,7 +3528,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
                 {
@@ -3762,8 +3762,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -3776,7 +3776,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
                 {
@@ -3976,8 +3976,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -3990,7 +3990,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
                 {
@@ -4342,8 +4342,8 @@ namespace AttendanceHandlerService
                         vErrFlag = true;
                     return vErrLog;
                 }
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -4356,7 +4356,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
@@ -4510,8 +4510,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -4524,7 +4524,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
                 {
@@ -4718,8 +4718,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -4732,7 +4732,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
                 {
@@ -4899,8 +4899,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -4913,7 +4913,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
@@ -5054,8 +5054,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -5068,7 +5068,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
@@ -5233,8 +5233,8 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + encfile;
-                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + "rprk.dll";
+                OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
+                RPK = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 vGetFlag = objEncryptor.ImportPrivateKey(RPK);
                 if (!vGetFlag)
                 {
@@ -5248,7 +5248,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 filenm = "XML" + System.DateTime.Now.ToString("yyyyMMddHHmmssFF") + ".xml";
-                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + filenm;
+                XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
@@ -5371,7 +5371,7 @@ namespace AttendanceHandlerService
             try
             {
                 MemByte = new MemoryStream(f);
-                Path = System.Web.Hosting.HostingEnvironment.MapPath("~\\XMLFile\\") + name;
+                Path = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + name;
                 if (File.Exists(Path))
                 {
                     File.Delete(Path);

@@ -1865,12 +1865,12 @@ namespace AttendanceHandlerService
                 tblBranch.Columns.Add("BranchKey");
 
                 string sqlqry;
-                sqlqry = "Select id,Branch_Code,Branch_Name,Branch_Key from Branch_Master where id='" + vBranchId + "'";
+                sqlqry = "Select id,Branch_Code,Branch_Name,BranchKey from Branch_Master where id='" + vBranchId + "'";
 
                 SqlDataReader dr = objSQLHelper.GetReaderBySQL(cnn, sqlqry);
                 while (dr.Read())
                 {
-                    tblBranch.Rows.Add(dr["id"], dr["Branch_Name"], dr["Branch_Code"], dr["Branch_Key"]);
+                    tblBranch.Rows.Add(dr["id"], dr["Branch_Name"], dr["Branch_Code"], dr["BranchKey"]);
                 }
                 dr.Close();
                 return tblBranch;
@@ -2734,19 +2734,19 @@ namespace AttendanceHandlerService
 
         #region Parameterized Commands
 
-        private static SqlParameter TextParam(string name, string value)
+        internal static SqlParameter TextParam(string name, string value)
         {
             return new SqlParameter(name, (object)value ?? string.Empty);
         }
 
-        private SqlDataReader GetReaderWithParams(SqlConnection cnn, string sqlqry, params SqlParameter[] parameters)
+        internal static SqlDataReader GetReaderWithParams(SqlConnection cnn, string sqlqry, params SqlParameter[] parameters)
         {
             SqlCommand cmd = new SqlCommand(sqlqry, cnn);
             cmd.Parameters.AddRange(parameters);
             return cmd.ExecuteReader();
         }
 
-        private object ExecuteScalarWithParams(string connectionString, string sqlqry, params SqlParameter[] parameters)
+        internal static object ExecuteScalarWithParams(string connectionString, string sqlqry, params SqlParameter[] parameters)
         {
             using (SqlConnection cnn = new SqlConnection(connectionString))
             using (SqlCommand cmd = new SqlCommand(sqlqry, cnn))
@@ -2757,7 +2757,7 @@ namespace AttendanceHandlerService
             }
         }
 
-        private void ExecuteNonQueryWithParams(string connectionString, string sqlqry, params SqlParameter[] parameters)
+        internal static void ExecuteNonQueryWithParams(string connectionString, string sqlqry, params SqlParameter[] parameters)
         {
             using (SqlConnection cnn = new SqlConnection(connectionString))
             using (SqlCommand cmd = new SqlCommand(sqlqry, cnn))

@@ -3,7 +3,6 @@ using Devices;
 using Employees;
 using EmpAuxBranch;
 using Organization;
-using tmAttdRule;
 using TimeManager.AttendanceProcess;
 using System.Data.SqlClient;
 using System.Data;

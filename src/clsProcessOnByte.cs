@@ -73,7 +73,7 @@ namespace AttendanceHandlerService
 					return false;
 				}
 				// to import the private key
-				sPath = System.Web.Hosting.HostingEnvironment.MapPath(@"~\XMLFile\")+@"rprk.dll";
+				sPath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/")+@"rprk.dll";
 				blnResult = objEncryptor.ImportPrivateKey(sPath);
 				if(blnResult== false)
 				{
@@ -125,7 +125,7 @@ namespace AttendanceHandlerService
 			try
 			{
 				s= new MemoryStream(f);
-				string baseDir = Path.GetFullPath(System.Web.Hosting.HostingEnvironment.MapPath(@"~\XMLFile\"));
+				string baseDir = Path.GetFullPath(System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/"));
 				// The trailing separator makes the prefix check match only paths inside the
 				// folder, not sibling folders whose names share the prefix.
 				if(!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()))

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="AttendanceHandler.asmx.cs" Class="AttendanceHandlerService.AttendanceHandler" %>
