@@ -18,7 +18,10 @@ pids=()
 trap 'kill "${pids[@]}" 2>/dev/null; wait' EXIT
 trap 'exit 0' INT TERM
 mono "$root/stubs/sqlserver/bin/SqlServerStandIn.exe" serve "$data" > /tmp/attendance-sqlserver.log 2>&1 & pids+=($!)
-until grep -q listening /tmp/attendance-sqlserver.log; do sleep 0.2; done
+until grep -q listening /tmp/attendance-sqlserver.log; do
+  kill -0 "${pids[0]}" 2>/dev/null || { cat /tmp/attendance-sqlserver.log >&2; exit 1; }
+  sleep 0.2
+done
 fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:9000 > /tmp/attendance-fastcgi.log 2>&1 & pids+=($!)
 nginx -p "$root/" -c host/nginx.conf & pids+=($!)
 echo "http://127.0.0.1:8080/AttendanceHandler.asmx"
