@@ -3677,11 +3677,11 @@ namespace AttendanceHandlerService
                         bool vChkDeviceExits = objDev.CheckDeviceInfo(Convert.ToInt32(DeviceId));
                         if (!vChkDeviceExits)
                         {
-                            if (objDataHandler.ErrFlag == true)
+                            if (objDev.ErrorFlag == true)
                             {
                                 File.Delete(XMLFilePath);
                                 vErrFlag = true;
-                                vErrLog = objDataHandler.ErrLog;
+                                vErrLog = objDev.ErrorLog;
                                 ObjError.GetErrorMessage("StoreDeviceInfo --> CheckDeviceInfo: " + vErrLog, Convert.ToString(vAccountId));
                                 vResult = vErrLog;
                             }
@@ -3693,11 +3693,11 @@ namespace AttendanceHandlerService
                                     TransacCount, Convert.ToInt32(UploadStatus), UTSID);
                                 if (!vStd)
                                 {
-                                    if (objDataHandler.ErrFlag == true)
+                                    if (objDev.ErrorFlag == true)
                                     {
                                         File.Delete(XMLFilePath);
                                         vErrFlag = true;
-                                        vErrLog = objDataHandler.ErrLog;
+                                        vErrLog = objDev.ErrorLog;
                                         ObjError.GetErrorMessage("StoreDeviceInfo --> StoreDeviceInfo: " + vErrLog, Convert.ToString(vAccountId));
                                         vResult = vErrLog;
                                     }
@@ -3714,11 +3714,11 @@ namespace AttendanceHandlerService
                                    TransacCount, Convert.ToInt32(UploadStatus), UTSID);
                             if (!vStd)
                             {
-                                if (objDataHandler.ErrFlag == true)
+                                if (objDev.ErrorFlag == true)
                                 {
                                     File.Delete(XMLFilePath);
                                     vErrFlag = true;
-                                    vErrLog = objDataHandler.ErrLog;
+                                    vErrLog = objDev.ErrorLog;
                                     ObjError.GetErrorMessage("StoreDeviceInfo --> UpdateDeviceInfo: " + vErrLog, Convert.ToString(vAccountId));
                                     vResult = vErrLog;
                                 }

@@ -77,13 +77,17 @@ namespace AttendanceHandler.Tests
         [Fact]
         public void ProcessAttndance_makes_one_row_per_employee_and_day()
         {
-            // Eve (DUID 105 at the Head Office) moved to the Harbour on March 2nd.
+            // Eve (DUID 105 at the Head Office) moved to the Harbour on March 2nd, and Fay (DUID 106) on
+            // March 10th, after the last punch: Eve is processed up to March 1st, Fay up to the last punch.
             acc.Execute("INSERT INTO Employees (Id, Emp_Code, Branch_Id, Status) VALUES (5, 'E005', 2, 1);" +
-                "INSERT INTO Employee_Transfer_Log (Emp_Id, Old_BranchId, New_BranchId, OldDUID, DUID, Transfer_Date, Status) VALUES (5, 1, 2, 105, 305, '2026-03-02 00:00:00', 3)");
+                "INSERT INTO Employees (Id, Emp_Code, Branch_Id, Status) VALUES (6, 'E006', 2, 1);" +
+                "INSERT INTO Employee_Transfer_Log (Emp_Id, Old_BranchId, New_BranchId, OldDUID, DUID, Transfer_Date, Status) VALUES (5, 1, 2, 105, 305, '2026-03-02 00:00:00', 3);" +
+                "INSERT INTO Employee_Transfer_Log (Emp_Id, Old_BranchId, New_BranchId, OldDUID, DUID, Transfer_Date, Status) VALUES (6, 1, 2, 106, 306, '2026-03-10 00:00:00', 3)");
             Upload("GetAttandance", Auth(), "1|101|1|2026-03-01 08:00:00", "1|101|1|2026-03-01 12:00:00", "1|101|1|2026-03-01 17:00:00",
                 "2|102|1|2026-03-01 09:00:00", "1|101|1|2026-03-02 08:30:00", "1|101|1|2026-03-02 16:30:00", "2|102|1|2026-03-02 10:00:00",
                 "3|203|1|2026-03-02 07:00:00", "3|203|1|2026-03-02 15:00:00", "3|103|1|2026-03-02 11:00:00",
-                "5|105|1|2026-03-01 06:00:00", "5|105|1|2026-03-01 14:00:00", "5|105|1|2026-03-02 06:00:00");
+                "5|105|1|2026-03-01 06:00:00", "5|105|1|2026-03-01 14:00:00", "5|105|1|2026-03-02 06:00:00",
+                "6|106|1|2026-03-02 09:00:00", "6|106|1|2026-03-02 13:00:00");
             var helper = new clsProcessHelper(acc.Id);
             helper.SetParams(new DateTime(2026, 3, 2), "1");
             helper.ProcessAttndance();
@@ -91,7 +95,8 @@ namespace AttendanceHandler.Tests
                 "1|2026-03-01 00:00:00|2026-03-01 08:00:00|2026-03-01 17:00:00", "1|2026-03-02 00:00:00|2026-03-02 08:30:00|2026-03-02 16:30:00",
                 "2|2026-03-01 00:00:00|2026-03-01 09:00:00|2026-03-01 09:00:00", "2|2026-03-02 00:00:00|2026-03-02 10:00:00|2026-03-02 10:00:00",
                 "3|2026-03-02 00:00:00|2026-03-02 07:00:00|2026-03-02 15:00:00",
-                "5|2026-03-01 00:00:00|2026-03-01 06:00:00|2026-03-01 14:00:00" };
+                "5|2026-03-01 00:00:00|2026-03-01 06:00:00|2026-03-01 14:00:00",
+                "6|2026-03-02 00:00:00|2026-03-02 09:00:00|2026-03-02 13:00:00" };
             Assert.Equal(expected, Processed());
             helper.ProcessAttndance();
             Assert.Equal(expected, Processed());

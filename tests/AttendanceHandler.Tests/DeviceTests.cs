@@ -94,6 +94,15 @@ namespace AttendanceHandler.Tests
             Assert.Equal(new[] { "7|4|0|21|N|13|350|0|U2" }, acc.Rows("Select DeviceId, VersionInfo, ConnectionStatus, LastConnTS, AdminSet, " +
                 "EmployeeCount, TransacCount, UploadStatus, UTSID From DeviceInfo"));
             Assert.Equal("Branchkey is not valid", StoreDeviceInfo(acc.BranchKey(1, "KEY-2"), "8|3|1|20|Y|12|340|1|U1"));
+            Assert.Contains("StoreDeviceInfo Branchkey is not valid", acc.Rows("Select ErrorMsg From ErrorLog"));
+        }
+
+        [Fact]
+        public void StoreDeviceInfo_reports_a_failing_store()
+        {
+            acc.Execute("DROP TABLE DeviceInfo");
+            Assert.StartsWith("DB_CheckDeviceInfo :", StoreDeviceInfo(acc.BranchKey(), "7|3|1|20|Y|12|340|1|U1"));
+            Assert.Contains(acc.Rows("Select ErrorMsg From ErrorLog"), m => m.StartsWith("StoreDeviceInfo --> CheckDeviceInfo: DB_CheckDeviceInfo :"));
         }
 
         [Fact]
