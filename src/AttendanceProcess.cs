@@ -74,37 +74,33 @@ namespace TimeManager.AttendanceProcess
         {
             try
             {
-                using (SqlConnection cnn = new SqlConnection(vConnectionString))
+                DateTime vFromDay = vFrom.HasValue ? vFrom.Value.Date : Convert.ToDateTime(DataHandler.ExecuteScalarWithParams(vConnectionString,
+                    "Select ISNULL(LastProcessTS,'1900-01-01 00:00:00') From BranchTS Where BranchId=@BranchId",
+                    new SqlParameter("@BranchId", vBranchId)) ?? new DateTime(1900, 1, 1)).Date;
+                DateTime vToDay = vTo.Date.AddDays(1);
+                DataTable dtPunch = DataHandler.GetTableWithParams(vConnectionString, "Select [TimeStamp] From Rawattendancelog " +
+                    "Where Branch_Id=@BranchId And FID=@DUID And [TimeStamp]>=@From And [TimeStamp]<@To Order By [TimeStamp]",
+                    new SqlParameter("@BranchId", vBranchId), new SqlParameter("@DUID", vDUID), new SqlParameter("@From", vFromDay),
+                    new SqlParameter("@To", vToDay));
+                // The first and last punch of each day, in day order.
+                SortedDictionary<DateTime, DateTime[]> vDays = new SortedDictionary<DateTime, DateTime[]>();
+                foreach (DataRow dr in dtPunch.Rows)
                 {
-                    cnn.Open();
-                    DateTime vFromDay = vFrom.HasValue ? vFrom.Value.Date : Convert.ToDateTime(DataHandler.ExecuteScalarWithParams(vConnectionString,
-                        "Select ISNULL(LastProcessTS,'1900-01-01 00:00:00') From BranchTS Where BranchId=@BranchId",
-                        new SqlParameter("@BranchId", vBranchId)) ?? new DateTime(1900, 1, 1)).Date;
-                    DateTime vToDay = vTo.Date.AddDays(1);
-                    SortedDictionary<DateTime, DateTime[]> vDays = new SortedDictionary<DateTime, DateTime[]>();
-                    using (SqlDataReader dr = DataHandler.GetReaderWithParams(cnn, "Select [TimeStamp] From Rawattendancelog Where Branch_Id=@BranchId " +
-                        "And FID=@DUID And [TimeStamp]>=@From And [TimeStamp]<@To Order By [TimeStamp]", new SqlParameter("@BranchId", vBranchId),
-                        new SqlParameter("@DUID", vDUID), new SqlParameter("@From", vFromDay), new SqlParameter("@To", vToDay)))
-                    {
-                        while (dr.Read())
-                        {
-                            DateTime vPunch = Convert.ToDateTime(dr["TimeStamp"]);
-                            if (vDays.ContainsKey(vPunch.Date))
-                                vDays[vPunch.Date][1] = vPunch;
-                            else
-                                vDays.Add(vPunch.Date, new DateTime[] { vPunch, vPunch });
-                        }
-                    }
-                    DataHandler.ExecuteNonQueryWithParams(vConnectionString, "Delete From Attendance Where Emp_Id=@EmpId And Branch_Id=@BranchId " +
-                        "And AttDate>=@From And AttDate<@To", new SqlParameter("@EmpId", vEmpId), new SqlParameter("@BranchId", vBranchId),
-                        new SqlParameter("@From", vFromDay), new SqlParameter("@To", vToDay));
-                    foreach (KeyValuePair<DateTime, DateTime[]> vDay in vDays)
-                    {
-                        DataHandler.ExecuteNonQueryWithParams(vConnectionString, "Insert into Attendance (Emp_Id,Branch_Id,AttDate,InTime,OutTime) " +
-                            "values (@EmpId,@BranchId,@AttDate,@InTime,@OutTime)", new SqlParameter("@EmpId", vEmpId),
-                            new SqlParameter("@BranchId", vBranchId), new SqlParameter("@AttDate", vDay.Key),
-                            new SqlParameter("@InTime", vDay.Value[0]), new SqlParameter("@OutTime", vDay.Value[1]));
-                    }
+                    DateTime vPunch = Convert.ToDateTime(dr["TimeStamp"]);
+                    if (vDays.ContainsKey(vPunch.Date))
+                        vDays[vPunch.Date][1] = vPunch;
+                    else
+                        vDays.Add(vPunch.Date, new DateTime[] { vPunch, vPunch });
+                }
+                DataHandler.ExecuteNonQueryWithParams(vConnectionString, "Delete From Attendance Where Emp_Id=@EmpId And Branch_Id=@BranchId " +
+                    "And AttDate>=@From And AttDate<@To", new SqlParameter("@EmpId", vEmpId), new SqlParameter("@BranchId", vBranchId),
+                    new SqlParameter("@From", vFromDay), new SqlParameter("@To", vToDay));
+                foreach (KeyValuePair<DateTime, DateTime[]> vDay in vDays)
+                {
+                    DataHandler.ExecuteNonQueryWithParams(vConnectionString, "Insert into Attendance (Emp_Id,Branch_Id,AttDate,InTime,OutTime) " +
+                        "values (@EmpId,@BranchId,@AttDate,@InTime,@OutTime)", new SqlParameter("@EmpId", vEmpId),
+                        new SqlParameter("@BranchId", vBranchId), new SqlParameter("@AttDate", vDay.Key),
+                        new SqlParameter("@InTime", vDay.Value[0]), new SqlParameter("@OutTime", vDay.Value[1]));
                 }
                 return true;
             }

@@ -2746,6 +2746,17 @@ namespace AttendanceHandlerService
             return cmd.ExecuteReader();
         }
 
+        internal static DataTable GetTableWithParams(string connectionString, string sqlqry, params SqlParameter[] parameters)
+        {
+            using (SqlConnection cnn = new SqlConnection(connectionString))
+            {
+                cnn.Open();
+                DataTable dt = new DataTable();
+                dt.Load(GetReaderWithParams(cnn, sqlqry, parameters));
+                return dt;
+            }
+        }
+
         internal static object ExecuteScalarWithParams(string connectionString, string sqlqry, params SqlParameter[] parameters)
         {
             using (SqlConnection cnn = new SqlConnection(connectionString))

@@ -32,14 +32,8 @@ namespace EmpAuxBranch
         {
             try
             {
-                using (SqlConnection cnn = new SqlConnection(vConnectionString))
-                {
-                    cnn.Open();
-                    DataTable dt = new DataTable();
-                    dt.Load(DataHandler.GetReaderWithParams(cnn, "Select Emp_Id as EmpId,DUID,Branch_Id as BranchId From EmpAuxBranch " +
-                        "Where Branch_Id=@BranchId", new SqlParameter("@BranchId", vBranchId)));
-                    return dt;
-                }
+                return DataHandler.GetTableWithParams(vConnectionString, "Select Emp_Id as EmpId,DUID,Branch_Id as BranchId From EmpAuxBranch " +
+                    "Where Branch_Id=@BranchId", new SqlParameter("@BranchId", vBranchId));
             }
             catch (Exception ex)
             {

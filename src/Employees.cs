@@ -36,14 +36,10 @@ namespace Employees
                 XmlDocument xdoc = new XmlDocument();
                 xdoc.LoadXml(vBranchXml);
                 DataTable dt = new DataTable();
-                using (SqlConnection cnn = new SqlConnection(vConnectionString))
+                foreach (XmlNode xn in xdoc.SelectNodes("/Branch/id"))
                 {
-                    cnn.Open();
-                    foreach (XmlNode xn in xdoc.SelectNodes("/Branch/id"))
-                    {
-                        dt.Load(DataHandler.GetReaderWithParams(cnn, "Select Id as id,Branch_Id as BranchId From Employees " +
-                            "Where Status=1 And Branch_Id=@BranchId", new SqlParameter("@BranchId", Convert.ToInt32(xn.InnerText))));
-                    }
+                    dt.Merge(DataHandler.GetTableWithParams(vConnectionString, "Select Id as id,Branch_Id as BranchId From Employees " +
+                        "Where Status=1 And Branch_Id=@BranchId", new SqlParameter("@BranchId", Convert.ToInt32(xn.InnerText))));
                 }
                 return dt;
             }
@@ -63,15 +59,9 @@ namespace Employees
         {
             try
             {
-                using (SqlConnection cnn = new SqlConnection(vConnectionString))
-                {
-                    cnn.Open();
-                    DataTable dt = new DataTable();
-                    dt.Load(DataHandler.GetReaderWithParams(cnn, "Select Emp_Id as EmpId,Transfer_Date as TransferDate " +
-                        "From Employee_Transfer_Log Where Old_BranchId=@BranchId And Transfer_Date>=@From",
-                        new SqlParameter("@BranchId", vBranchId), new SqlParameter("@From", vFrom.Date)));
-                    return dt;
-                }
+                return DataHandler.GetTableWithParams(vConnectionString, "Select Emp_Id as EmpId,Transfer_Date as TransferDate " +
+                    "From Employee_Transfer_Log Where Old_BranchId=@BranchId And Transfer_Date>=@From",
+                    new SqlParameter("@BranchId", vBranchId), new SqlParameter("@From", vFrom.Date));
             }
             catch (Exception ex)
             {

@@ -32,15 +32,9 @@ namespace Organization
         {
             try
             {
-                using (SqlConnection cnn = new SqlConnection(vConnectionString))
-                {
-                    cnn.Open();
-                    DataTable dt = new DataTable();
-                    dt.Load(DataHandler.GetReaderWithParams(cnn, "Select ISNULL(LastProcessTS,'1900-01-01 00:00:00') as LastProcessTS," +
-                        "ISNULL(LastDownLoadTS,'1900-01-01 00:00:00') as LastDownLoadTS From BranchTS Where BranchId=@BranchId",
-                        new SqlParameter("@BranchId", vBranchId)));
-                    return dt;
-                }
+                return DataHandler.GetTableWithParams(vConnectionString, "Select ISNULL(LastProcessTS,'1900-01-01 00:00:00') as LastProcessTS," +
+                    "ISNULL(LastDownLoadTS,'1900-01-01 00:00:00') as LastDownLoadTS From BranchTS Where BranchId=@BranchId",
+                    new SqlParameter("@BranchId", vBranchId));
             }
             catch (Exception ex)
             {
