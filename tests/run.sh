@@ -20,7 +20,8 @@ for i in $(seq 120); do
   sleep 1
 done
 cd "$root/tests/AttendanceHandler.Tests/bin/Debug/net48"
-mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" AttendanceHandler.Tests.dll -noshadow | tee /tmp/attendance-tests.log || true
+packages=$(dotnet nuget locals global-packages -l | sed "s/^global-packages: //")
+mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" AttendanceHandler.Tests.dll -noshadow | tee /tmp/attendance-tests.log || true
 summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' /tmp/attendance-tests.log | tail -1)
 [ -n "$summary" ] || { echo "0 passed, 1 failed"; exit 1; }
 read -r total errors failed skipped <<< "$(echo "$summary" | tr -cd '0-9 ' | tr -s ' ')"
