@@ -44,7 +44,7 @@ namespace AttendanceHandlerService
 
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -66,7 +66,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
@@ -186,7 +186,7 @@ namespace AttendanceHandlerService
             DateTime vDate = new DateTime(1900, 01, 01, 00, 00, 00, 00);
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -208,7 +208,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
@@ -356,7 +356,7 @@ namespace AttendanceHandlerService
                                         if (xn.ChildNodes[0].InnerText == null)
                                             EmpId = 0;
                                         else
-                                            EmpId = Convert.ToInt16(xn.ChildNodes[0].InnerText);
+                                            EmpId = Convert.ToInt32(xn.ChildNodes[0].InnerText);
 
                                         if (xn.ChildNodes[1].InnerText == null)
                                             DUID = 0;
@@ -365,7 +365,7 @@ namespace AttendanceHandlerService
                                         if (xn.ChildNodes[2].InnerText == null)
                                             SrNo = 0;
                                         else
-                                            SrNo = Convert.ToInt16(xn.ChildNodes[2].InnerText);
+                                            SrNo = Convert.ToInt32(xn.ChildNodes[2].InnerText);
                                         if (xn.ChildNodes[3].InnerText == null)
                                             LogTS = new DateTime(1900, 01, 01, 00, 00, 00, 00);
                                         else
@@ -411,7 +411,7 @@ namespace AttendanceHandlerService
                                     if (xn.ChildNodes[0].InnerText == null)
                                         EmpId = 0;
                                     else
-                                        EmpId = Convert.ToInt16(xn.ChildNodes[0].InnerText);
+                                        EmpId = Convert.ToInt32(xn.ChildNodes[0].InnerText);
 
                                     if (xn.ChildNodes[1].InnerText == null)
                                         DUID = 0;
@@ -420,7 +420,7 @@ namespace AttendanceHandlerService
                                     if (xn.ChildNodes[2].InnerText == null)
                                         SrNo = 0;
                                     else
-                                        SrNo = Convert.ToInt16(xn.ChildNodes[2].InnerText);
+                                        SrNo = Convert.ToInt32(xn.ChildNodes[2].InnerText);
                                     if (xn.ChildNodes[3].InnerText == null)
                                         LogTS = new DateTime(1900, 01, 01, 00, 00, 00, 00);
                                     else
@@ -474,9 +474,9 @@ namespace AttendanceHandlerService
             try
             {
                 objByte = new clsProcessOnByte();
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
 
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 bool vConvert = objByte.ConvertByteToFile(encfile, OrgName, XMLFilePath, f);
@@ -714,7 +714,7 @@ namespace AttendanceHandlerService
                 else
                 {
                     DataXMLFile = objDataHandler.GenerateLogXMLFile(dt);
-                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
                     RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
@@ -747,8 +747,8 @@ namespace AttendanceHandlerService
             }
             catch (Exception e)
             {
-                File.Delete(DataXMLFile);
-                File.Delete(FilePath);
+                if (File.Exists(DataXMLFile)) File.Delete(DataXMLFile);
+                if (File.Exists(FilePath)) File.Delete(FilePath);
                 this.vErrFlag = true;
                 this.vErrLog = e.Message;
                 return null;
@@ -786,7 +786,7 @@ namespace AttendanceHandlerService
                 else
                 {
                     DataXMLFile = objDataHandler.GenerateAllBranchXMLFile(dt);
-                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
                     RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
@@ -819,8 +819,8 @@ namespace AttendanceHandlerService
             }
             catch (Exception e)
             {
-                File.Delete(DataXMLFile);
-                File.Delete(FilePath);
+                if (File.Exists(DataXMLFile)) File.Delete(DataXMLFile);
+                if (File.Exists(FilePath)) File.Delete(FilePath);
                 this.vErrFlag = true;
                 this.vErrLog = e.Message;
                 return null;
@@ -863,7 +863,7 @@ namespace AttendanceHandlerService
                 else
                 {
                     DataXMLFile = objDataHandler.GenerateEmpXMLFile(dt);
-                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
                     RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
@@ -895,8 +895,8 @@ namespace AttendanceHandlerService
             catch (Exception e)
             {
                 ObjError.GetErrorMessage("GetBranchEmployee : " + e.Message, Convert.ToString(vAccountId));
-                File.Delete(DataXMLFile);
-                File.Delete(FilePath);
+                if (File.Exists(DataXMLFile)) File.Delete(DataXMLFile);
+                if (File.Exists(FilePath)) File.Delete(FilePath);
                 this.vErrFlag = true;
                 this.vErrLog = e.Message;
                 return null;
@@ -935,7 +935,7 @@ namespace AttendanceHandlerService
                 else
                 {
                     DataXMLFile = objDataHandler.GenerateEmpTemplateXMLFile(dt);
-                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
                     RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
@@ -966,8 +966,8 @@ namespace AttendanceHandlerService
             }
             catch (Exception e)
             {
-                File.Delete(DataXMLFile);
-                File.Delete(FilePath);
+                if (File.Exists(DataXMLFile)) File.Delete(DataXMLFile);
+                if (File.Exists(FilePath)) File.Delete(FilePath);
                 this.vErrFlag = true;
                 this.vErrLog = e.Message;
                 return null;
@@ -989,7 +989,7 @@ namespace AttendanceHandlerService
 
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -1011,7 +1011,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
@@ -1249,7 +1249,7 @@ namespace AttendanceHandlerService
             string filenm = string.Empty;
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -1271,7 +1271,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
@@ -1471,7 +1471,7 @@ namespace AttendanceHandlerService
             DateTime vToDate = new DateTime(1900, 01, 01, 00, 00, 00, 00);
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -1493,7 +1493,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
@@ -1603,7 +1603,7 @@ namespace AttendanceHandlerService
                                     if (xn.ChildNodes[0].InnerText == null)
                                         EmpId = 0;
                                     else
-                                        EmpId = Convert.ToInt16(xn.ChildNodes[0].InnerText);
+                                        EmpId = Convert.ToInt32(xn.ChildNodes[0].InnerText);
 
                                     if (xn.ChildNodes[1].InnerText == null)
                                         DUID = 0;
@@ -1612,7 +1612,7 @@ namespace AttendanceHandlerService
                                     if (xn.ChildNodes[2].InnerText == null)
                                         SrNo = 0;
                                     else
-                                        SrNo = Convert.ToInt16(xn.ChildNodes[2].InnerText);
+                                        SrNo = Convert.ToInt32(xn.ChildNodes[2].InnerText);
                                     if (xn.ChildNodes[3].InnerText == null)
                                         LogTS = new DateTime(1900, 01, 01, 00, 00, 00, 00);
                                     else
@@ -1658,7 +1658,7 @@ namespace AttendanceHandlerService
                                 if (xn.ChildNodes[0].InnerText == null)
                                     EmpId = 0;
                                 else
-                                    EmpId = Convert.ToInt16(xn.ChildNodes[0].InnerText);
+                                    EmpId = Convert.ToInt32(xn.ChildNodes[0].InnerText);
 
                                 if (xn.ChildNodes[1].InnerText == null)
                                     DUID = 0;
@@ -1667,7 +1667,7 @@ namespace AttendanceHandlerService
                                 if (xn.ChildNodes[2].InnerText == null)
                                     SrNo = 0;
                                 else
-                                    SrNo = Convert.ToInt16(xn.ChildNodes[2].InnerText);
+                                    SrNo = Convert.ToInt32(xn.ChildNodes[2].InnerText);
                                 if (xn.ChildNodes[3].InnerText == null)
                                     LogTS = new DateTime(1900, 01, 01, 00, 00, 00, 00);
                                 else
@@ -1748,8 +1748,8 @@ namespace AttendanceHandlerService
             }
             catch (Exception e)
             {
-                File.Delete(XMLFilePath);
-                File.Delete(RPK);
+                if (File.Exists(XMLFilePath)) File.Delete(XMLFilePath);
+                if (File.Exists(RPK)) File.Delete(RPK);
                 vErrFlag = true;
                 vErrLog = e.Message;
                 return vErrLog;
@@ -1769,7 +1769,7 @@ namespace AttendanceHandlerService
             string vAccID = "";
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -1791,7 +1791,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
@@ -1931,7 +1931,7 @@ namespace AttendanceHandlerService
             string filenm = string.Empty;
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -1953,7 +1953,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
@@ -2177,7 +2177,7 @@ namespace AttendanceHandlerService
                 else
                 {
                     DataXMLFile = objDataHandler.GenerateAllRegionXMLFile(dt);
-                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
                     RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
@@ -2208,8 +2208,8 @@ namespace AttendanceHandlerService
             }
             catch (Exception e)
             {
-                File.Delete(DataXMLFile);
-                File.Delete(FilePath);
+                if (File.Exists(DataXMLFile)) File.Delete(DataXMLFile);
+                if (File.Exists(FilePath)) File.Delete(FilePath);
                 this.vErrFlag = true;
                 this.vErrLog = e.Message;
                 return null;
@@ -2246,7 +2246,7 @@ namespace AttendanceHandlerService
                 else
                 {
                     DataXMLFile = objDataHandler.GenerateAllBranchRegionXMLFile(dt);
-                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
                     RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
@@ -2277,8 +2277,8 @@ namespace AttendanceHandlerService
             }
             catch (Exception e)
             {
-                File.Delete(DataXMLFile);
-                File.Delete(FilePath);
+                if (File.Exists(DataXMLFile)) File.Delete(DataXMLFile);
+                if (File.Exists(FilePath)) File.Delete(FilePath);
                 this.vErrFlag = true;
                 this.vErrLog = e.Message;
                 return null;
@@ -2396,7 +2396,7 @@ namespace AttendanceHandlerService
                 vToDate = DateTime.Now;
                 DataXMLFile = objHb.GenrateHeartBeatXML(vAccountId, vBranchId);
 
-                EncryptedFileName = "enc" + vAccountId + vBranchId + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                EncryptedFileName = "enc" + vAccountId + vBranchId + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
 
                 FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
                 RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
@@ -2433,8 +2433,8 @@ namespace AttendanceHandlerService
             }
             catch (Exception e)
             {
-                File.Delete(DataXMLFile);
-                File.Delete(FilePath);
+                if (File.Exists(DataXMLFile)) File.Delete(DataXMLFile);
+                if (File.Exists(FilePath)) File.Delete(FilePath);
 
                 this.vErrFlag = true;
                 this.vErrLog = e.Message;
@@ -2458,7 +2458,7 @@ namespace AttendanceHandlerService
 
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -2481,7 +2481,7 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
 
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
@@ -2578,6 +2578,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
+                // Once an item has failed, its error stays the answer: a later success does not overwrite it.
                 AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/CompletedRequest");
                 foreach (XmlNode xn in AccNode)
                 {
@@ -2635,7 +2636,7 @@ namespace AttendanceHandlerService
                                                 ObjError.GetErrorMessage("StoreRequestLog --> UpdateTransferDetails : " + vErrLog, Convert.ToString(vAccountId));
                                             }
                                         }
-                                        else
+                                        else if (vErrLog == string.Empty)
                                             vErrLog = "Success";
 
                                         break;
@@ -2652,7 +2653,7 @@ namespace AttendanceHandlerService
                                                 ObjError.GetErrorMessage("StoreRequestLog --> UpdateDUIDChnageDetails : " + vErrLog, Convert.ToString(vAccountId));
                                             }
                                         }
-                                        else
+                                        else if (vErrLog == string.Empty)
                                             vErrLog = "Success";
 
                                         break;
@@ -2682,7 +2683,7 @@ namespace AttendanceHandlerService
                                                     ObjError.GetErrorMessage("StoreRequestLog --> UpdateDevRequestData : " + vErrLog, Convert.ToString(vAccountId));
                                                 }
                                             }
-                                            else
+                                            else if (vErrLog == string.Empty)
                                                 vErrLog = "Success";
                                         }
 
@@ -2788,7 +2789,7 @@ namespace AttendanceHandlerService
                                     ObjError.GetErrorMessage("StoreRequestLog --> UpdateHBQ : " + vErrLog, Convert.ToString(vAccountId));
                                 }
                             }
-                            else
+                            else if (vErrLog == string.Empty)
                                 vErrLog = "Success";
                         }
                     }
@@ -2869,7 +2870,7 @@ namespace AttendanceHandlerService
                                                     ObjError.GetErrorMessage("StoreRequestLog --> UpdateEmpTraLog : " + vErrLog, Convert.ToString(vAccountId));
                                                 }
                                             }
-                                            else
+                                            else if (vErrLog == string.Empty)
                                                 vErrLog = "Success";
 
                                             break;
@@ -2886,7 +2887,7 @@ namespace AttendanceHandlerService
                                                     ObjError.GetErrorMessage("StoreRequestLog --> UpdateDUIDChangeRequest : " + vErrLog, Convert.ToString(vAccountId));
                                                 }
                                             }
-                                            else
+                                            else if (vErrLog == string.Empty)
                                                 vErrLog = "Success";
 
                                             break;
@@ -2903,7 +2904,7 @@ namespace AttendanceHandlerService
                                                     ObjError.GetErrorMessage("StoreRequestLog --> UpdateDeviceRequest : " + vErrLog, Convert.ToString(vAccountId));
                                                 }
                                             }
-                                            else
+                                            else if (vErrLog == string.Empty)
                                                 vErrLog = "Success";
 
                                             break;
@@ -2982,9 +2983,9 @@ namespace AttendanceHandlerService
             try
             {
                 objByte = new clsProcessOnByte();
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 bool vConvert = objByte.ConvertByteToFile(encfile, OrgName, XMLFilePath, f);
                 if (!vConvert)
@@ -3181,9 +3182,9 @@ namespace AttendanceHandlerService
             try
             {
                 objByte = new clsProcessOnByte();
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 OrgName = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + encfile;
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 bool vConvert = objByte.ConvertByteToFile(encfile, OrgName, XMLFilePath, f);
                 if (!vConvert)
@@ -3400,10 +3401,10 @@ namespace AttendanceHandlerService
                 DataTable dt = cbr.GetUserBranch();
                 if (dt == null)
                 {
-                    if (objDataHandler.ErrFlag == true)
+                    if (cbr.ErrFlag == true)
                     {
                         this.vErrFlag = true;
-                        this.vErrLog = objDataHandler.ErrLog;
+                        this.vErrLog = cbr.ErrLog;
                         ObjError.GetErrorMessage(vErrLog, Convert.ToString(vAccountId));
                     }
                     return null;
@@ -3411,7 +3412,7 @@ namespace AttendanceHandlerService
                 else
                 {
                     DataXMLFile = objDataHandler.GenerateLogXMLFile(dt);
-                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
                     RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
@@ -3444,8 +3445,8 @@ namespace AttendanceHandlerService
             }
             catch (Exception e)
             {
-                File.Delete(DataXMLFile);
-                File.Delete(FilePath);
+                if (File.Exists(DataXMLFile)) File.Delete(DataXMLFile);
+                if (File.Exists(FilePath)) File.Delete(FilePath);
                 this.vErrFlag = true;
                 this.vErrLog = e.Message;
                 return null;
@@ -3505,7 +3506,7 @@ namespace AttendanceHandlerService
 
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -3527,7 +3528,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
@@ -3730,10 +3731,12 @@ namespace AttendanceHandlerService
                     }
                 }
 
+                File.Delete(XMLFilePath);
                 return vResult;
             }
             catch (Exception e)
             {
+                if (File.Exists(XMLFilePath)) File.Delete(XMLFilePath);
                 ObjError.GetErrorMessage("Web Service --> StoreDeviceInfo : " + e.Message, Convert.ToString(vAccountId));
                 return "StoreDeviceInfo :" + e.Message;
             }
@@ -3753,7 +3756,7 @@ namespace AttendanceHandlerService
 
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -3775,7 +3778,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
@@ -3967,7 +3970,7 @@ namespace AttendanceHandlerService
             string filenm = string.Empty;
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -3989,7 +3992,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
@@ -4204,7 +4207,7 @@ namespace AttendanceHandlerService
                 else
                 {
                     DataXMLFile = objDataHandler.GenerateDeviceXMLFile(dt);
-                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
                     RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
@@ -4235,8 +4238,8 @@ namespace AttendanceHandlerService
             }
             catch (Exception e)
             {
-                File.Delete(DataXMLFile);
-                File.Delete(FilePath);
+                if (File.Exists(DataXMLFile)) File.Delete(DataXMLFile);
+                if (File.Exists(FilePath)) File.Delete(FilePath);
                 this.vErrFlag = true;
                 this.vErrLog = e.Message;
                 ObjError.GetErrorMessage("GetAllDevice : " + e.Message, Convert.ToString(vAccountId));
@@ -4280,7 +4283,7 @@ namespace AttendanceHandlerService
 
                     if (DataXMLFile == "")
                         ObjError.GetErrorMessage("GenerateDevXMLFile : " + objDataHandler.ErrLog, Convert.ToString(vAccountId));
-                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                    EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
                     RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                     objEncryptor.sKey = vKey;
@@ -4312,8 +4315,8 @@ namespace AttendanceHandlerService
             catch (Exception e)
             {
                 ObjError.GetErrorMessage("GetBranchDevice : " + e.Message, Convert.ToString(vAccountId));
-                File.Delete(DataXMLFile);
-                File.Delete(FilePath);
+                if (File.Exists(DataXMLFile)) File.Delete(DataXMLFile);
+                if (File.Exists(FilePath)) File.Delete(FilePath);
                 this.vErrFlag = true;
                 this.vErrLog = e.Message;
                 return null;
@@ -4334,7 +4337,7 @@ namespace AttendanceHandlerService
             string vAccID = "";
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -4355,7 +4358,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
@@ -4501,7 +4504,7 @@ namespace AttendanceHandlerService
 
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -4523,7 +4526,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
@@ -4709,7 +4712,7 @@ namespace AttendanceHandlerService
 
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -4731,7 +4734,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 if (!vGetPrivateKey)
@@ -4890,7 +4893,7 @@ namespace AttendanceHandlerService
 
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -4912,7 +4915,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
@@ -5045,7 +5048,7 @@ namespace AttendanceHandlerService
 
             try
             {
-                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".enc";
+                encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -5067,7 +5070,7 @@ namespace AttendanceHandlerService
                     }
                     return vErrLog;
                 }
-                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
@@ -5223,7 +5226,7 @@ namespace AttendanceHandlerService
 
             try
             {
-                encfile = "enc" + System.DateTime.Now.ToString("yyyyMMddHHmmssFF") + ".enc";
+                encfile = "enc" + System.DateTime.Now.ToString("yyyyMMddHHmmssFF") + Guid.NewGuid().ToString("N") + ".enc";
                 bool vImport = this.UploadFile(f, encfile);
                 if (!vImport)
                 {
@@ -5247,7 +5250,7 @@ namespace AttendanceHandlerService
                     ObjError.GetErrorMessage("VerifyBranchKey--> : ImportPrivateKey" + vErrLog, Convert.ToString(vAccountId));
                     return vErrLog;
                 }
-                filenm = "XML" + System.DateTime.Now.ToString("yyyyMMddHHmmssFF") + ".xml";
+                filenm = "XML" + System.DateTime.Now.ToString("yyyyMMddHHmmssFF") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
                 vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
@@ -5385,6 +5388,8 @@ namespace AttendanceHandlerService
             }
             catch (Exception e)
             {
+                if (fs != null)
+                    fs.Close();
                 vErrFlag = true;
                 vErrLog = e.Message;
                 ObjError.GetErrorMessage(e.Message, "0");

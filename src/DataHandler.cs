@@ -426,7 +426,7 @@ namespace AttendanceHandlerService
             try
             {
                 ClearErrors();
-                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 vPath = HostingEnvironment.MapPath("~/XMLFile/");
                 XmlDocument xmlDoc = new XmlDocument();
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
@@ -470,7 +470,7 @@ namespace AttendanceHandlerService
             try
             {
                 ClearErrors();
-                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 vPath = HostingEnvironment.MapPath("~/XMLFile/");
                 XmlDocument xmlDoc = new XmlDocument();
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
@@ -521,7 +521,7 @@ namespace AttendanceHandlerService
             try
             {
                 ClearErrors();
-                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 vPath = HostingEnvironment.MapPath("~/XMLFile/");
                 XmlDocument xmlDoc = new XmlDocument();
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
@@ -576,7 +576,7 @@ namespace AttendanceHandlerService
             try
             {
                 ClearErrors();
-                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 vPath = HostingEnvironment.MapPath("~/XMLFile/");
                 XmlDocument xmlDoc = new XmlDocument();
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
@@ -730,7 +730,7 @@ namespace AttendanceHandlerService
             try
             {
                 ClearErrors();
-                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 vPath = HostingEnvironment.MapPath("~/XMLFile/");
                 XmlDocument xmlDoc = new XmlDocument();
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
@@ -806,7 +806,7 @@ namespace AttendanceHandlerService
             try
             {
                 ClearErrors();
-                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
 
                 vPath = HostingEnvironment.MapPath("~/XMLFile/");
                 XmlDocument xmlDoc = new XmlDocument();
@@ -862,7 +862,7 @@ namespace AttendanceHandlerService
             try
             {
                 ClearErrors();
-                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 vPath = HostingEnvironment.MapPath("~/XMLFile/");
                 XmlDocument xmlDoc = new XmlDocument();
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
@@ -913,7 +913,7 @@ namespace AttendanceHandlerService
             try
             {
                 ClearErrors();
-                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 vPath = HostingEnvironment.MapPath("~/XMLFile/");
                 XmlDocument xmlDoc = new XmlDocument();
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
@@ -1009,7 +1009,7 @@ namespace AttendanceHandlerService
             try
             {
                 ClearErrors();
-                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 vPath = HostingEnvironment.MapPath("~/XMLFile/");
                 XmlDocument xmlDoc = new XmlDocument();
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
@@ -1614,7 +1614,7 @@ namespace AttendanceHandlerService
             {
                 ClearErrors();
                 string sqlqry;
-                sqlqry = "EXEC spStoreDUIDConflict '" + vRequestId + "','" + vEmpId + "','" + vBranchId + "','" + vDUID + "',@FingerTemplate,'" + vFingerIndex + "','" + vPassword + "','" + vEnrollPattern + "','" + vUserId + "','" + vUserChangeDate.ToString("yyyy-MM-dd HH:mm:ss") + "','" + vConflicatDate.ToString("yyyy-MM-dd HH:mm:ss") + "','" + 1 + "'";
+                sqlqry = "EXEC spStoreDUIDConflict '" + vRequestId + "','" + vEmpId + "','" + vBranchId + "','" + vDUID + "',@FingerTemplate,'" + vFingerIndex + "','" + vPassword + "','" + vEnrollPattern + "','" + vUserId + "','" + vUserChangeDate.ToString("yyyy-MM-dd HH:mm:ss") + "','" + vConflicatDate.ToString("yyyy-MM-dd HH:mm:ss") + "','" + vStatus + "'";
                 String connectionString;
                 connectionString = MConstr.tmSAASString(Convert.ToString(vAccId));
 
@@ -2548,7 +2548,7 @@ namespace AttendanceHandlerService
             try
             {
                 ClearErrors();
-                string vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
+                string vFile = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 string vPath = HostingEnvironment.MapPath("~/XMLFile/");
                 XmlDocument xmlDoc = new XmlDocument();
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);

@@ -30,6 +30,9 @@ namespace AttendanceHandlerService
         
         string mstr_ConnectionString;
         int mint_CommandTimeout = 30;       
+        // Parameters added here go to the next GetExecuteNonQueryByCommand or
+        // GetExecuteScalarByCommand call, which then starts a new command.
+        SqlCommand mobj_SqlCommand = new SqlCommand();
 
         //Close the connection if it is open.
         public void CloseConnection(ref SqlConnection conn)
@@ -64,7 +67,7 @@ namespace AttendanceHandlerService
             try
             {
                 //Create a Command object with the correct command, timeout and type set.
-                cmd = new SqlCommand();
+                cmd = mobj_SqlCommand;
                 cmd.CommandText = Command;
                 // The timeout is 30 seconds. GetExecuteScalarByCommand relies on the command
                 // default instead.
@@ -91,6 +94,7 @@ namespace AttendanceHandlerService
             finally
             {
                 CloseConnection(ref conn);
+                mobj_SqlCommand = new SqlCommand();
             }                      
         }
         /// <summary>
@@ -124,7 +128,7 @@ namespace AttendanceHandlerService
             try
             {
                 //Create a Command object with the correct command and type set.
-                cmd = new SqlCommand();
+                cmd = mobj_SqlCommand;
                 cmd.CommandText = Command;
                 cmd.CommandType = System.Data.CommandType.Text;
 
@@ -149,6 +153,7 @@ namespace AttendanceHandlerService
             finally
             {
                 CloseConnection(ref conn);
+                mobj_SqlCommand = new SqlCommand();
             }               
             return objReturn;
         }
@@ -168,7 +173,7 @@ namespace AttendanceHandlerService
         public void AddParameterToSQLCommand(string ParameterName,
                                           System.Data.SqlDbType ParameterType)
         {
-            SqlCommand cmd = new SqlCommand();
+            SqlCommand cmd = mobj_SqlCommand;
             try
             {
                 cmd.Parameters.Add(new SqlParameter(ParameterName, ParameterType));
@@ -182,7 +187,7 @@ namespace AttendanceHandlerService
         public void AddParameterToSQLCommand(string ParameterName,
                                   System.Data.SqlDbType ParameterType, int ParameterSize)
         {
-            SqlCommand cmd = new SqlCommand();
+            SqlCommand cmd = mobj_SqlCommand;
             try
             {
                 cmd.Parameters.Add(new SqlParameter(ParameterName, ParameterType, ParameterSize));
@@ -195,7 +200,7 @@ namespace AttendanceHandlerService
         public void SetSQLCommandParameterValue(string ParameterName,
                                           object Value)
         {
-            SqlCommand cmd = new SqlCommand();
+            SqlCommand cmd = mobj_SqlCommand;
             try
             {
                 cmd.Parameters[ParameterName].Value = Value; 
