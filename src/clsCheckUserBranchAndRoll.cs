@@ -154,8 +154,9 @@ namespace AttendanceHandlerService
                 {
                     int vRegionId = Convert.ToInt32(dtregBrDetail.Rows[i][0].ToString());
                     int vBranchId = Convert.ToInt32(dtregBrDetail.Rows[i][1].ToString());
-                    // These branches are independent ifs. For a row that matches no case, dtBrInfo
-                    // still holds the previous row's result, which is then added again.
+                    // These branches are independent ifs. A row that matches no case leaves dtBrInfo
+                    // empty, so it adds nothing.
+                    dtBrInfo = new DataTable();
                     if (vRegionId == 0 && vBranchId == 0)
                     {
                         dtBrInfo = objDataHandler.GetAllBranch(vAccountId);

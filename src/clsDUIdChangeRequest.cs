@@ -60,10 +60,14 @@ namespace AttendanceHandlerService
             try
             {
                 Boolean Flag = objDataHandler.UpdateDUIDChangeRequest(vHTId,vCommOn,vAccId);
-                // If marking the request fails, this returns without setting ErrFlag or ErrLog.
-                // UpdateDUIDChangeRequest below does copy the data layer's error.
                 if (!Flag)
                 {
+                    if (objDataHandler.ErrFlag)
+                    {
+                        vErrFlag = true;
+                        vErrLog = objDataHandler.ErrLog;
+                        objErr.GetErrorMessage(vErrLog, Convert.ToString(vAccId));
+                    }
                     return Flag;
                 }
 

@@ -55,9 +55,9 @@ namespace AttendanceHandlerService
 
         /// <summary>
         /// Builds one heartbeat XML file for a branch and returns its full path. Returns ErrLog
-        /// when the queue can't be read or an item's log comes back null, and an empty string when
-        /// an exception is thrown, so callers tell success from failure by ErrFlag rather than by
-        /// the string alone.
+        /// when the queue can't be read or an item's log comes back null or can't be built, and an
+        /// empty string when an exception is thrown, so callers tell success from failure by
+        /// ErrFlag rather than by the string alone.
         /// </summary>
         public string GenrateHeartBeatXML(int vAccountId, int vBranchId)
         {
@@ -80,10 +80,9 @@ namespace AttendanceHandlerService
                     return vErrLog;
                 }
                 string vFileName = string.Empty;
-                // Account id and branch id are joined with no separator, then a 14-digit local
-                // timestamp. Account 12, branch 3 gives a name starting "XML123" followed by the
-                // stamp, so two files for one branch in the same second share a name.
-                vFileName = "XML" + vAccountId + vBranchId + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";//Generate file name for xml
+                // Account id and branch id, a 14-digit local timestamp and a fresh GUID, so no two
+                // files share a name.
+                vFileName = "XML" + vAccountId + vBranchId + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";//Generate file name for xml
 
                 // Resolves the virtual folder against the running web application; outside a
                 // hosted ASP.NET process MapPath returns null.
@@ -142,10 +141,13 @@ namespace AttendanceHandlerService
                     // Device requests carry a different shape (request type, device data, admin,
                     // enroll and template logs), so they get their own builder; Transfer and
                     // DUIDChange rows share the employee layout.
+                    bool vNodeBuilt;
                     if (vHBQType == "Device")
-                        GenDevHBQNode(vDoc, vDocQueueLog, tblHBQLog, vAccountId, vHBQType, vHBTId);
+                        vNodeBuilt = GenDevHBQNode(vDoc, vDocQueueLog, tblHBQLog, vAccountId, vHBQType, vHBTId);
                     else
-                        GenHBQNode(vDoc, vDocQueueLog, tblHBQLog, vAccountId, vHBQType);
+                        vNodeBuilt = GenHBQNode(vDoc, vDocQueueLog, tblHBQLog, vAccountId, vHBQType);
+                    if (!vNodeBuilt)
+                        return vErrLog;
                 }
                 // The file is saved only after every queue item has been appended; an early return
                 // leaves nothing on disk.
@@ -273,8 +275,8 @@ namespace AttendanceHandlerService
         {
             try
             {
-                // This clears ErrFlag and ErrLog, so any error state set earlier in the same call
-                // to GenrateHeartBeatXML is dropped when the first Device item is built.
+                // This clears ErrFlag and ErrLog; an item that failed earlier in the same call to
+                // GenrateHeartBeatXML has already ended that call.
                 ClearErrors();
                 foreach (DataRow vRow in tblHBQLog.Rows)
                 {

@@ -67,7 +67,7 @@ public class clsProcessHelper
 					string StrTemp=objMBranch.ErrorLog;
 					ObjError.GetErrorMessage(StrTemp,Convert.ToString(vAccountId));
 				}
-				foreach (DataRow dr in dtAux.Rows)
+				else foreach (DataRow dr in dtAux.Rows)
 				{
 					// Staff assigned from other branches are processed against the DUID and
 					// BranchId from their assignment row; a failure is logged and the loop moves
@@ -85,11 +85,11 @@ public class clsProcessHelper
 					string StrTemp=objBranch.ErrorLog;
 					ObjError.GetErrorMessage(StrTemp,Convert.ToString(vAccountId));
 				}
-				// The 1900-01-01 value means "no timestamp"; when the branch query returns several
-				// rows, the last row's values are the ones used.
+				// The 1900-01-01 value means "no timestamp", and stays when the branch query fails;
+				// when it returns several rows, the last row's values are the ones used.
 				DateTime dtLastProcess=new DateTime(1900,1,1,0,0,0);
 				DateTime dtLastDwnLd=new DateTime(1900,1,1,0,0,0);
-				foreach (DataRow dr in dtbranch.Rows)
+				if(dtbranch !=null) foreach (DataRow dr in dtbranch.Rows)
 				{
 					dtLastProcess=Convert.ToDateTime(dr["LastProcessTS"]);
 					dtLastDwnLd=Convert.ToDateTime(dr["LastDownLoadTS"]);
@@ -114,7 +114,7 @@ public class clsProcessHelper
 						string StrTemp=objEmp.ErrorLog;
 						ObjError.GetErrorMessage(StrTemp,Convert.ToString(vAccountId));
 					}
-					if(dt1.Rows.Count>0)
+					else if(dt1.Rows.Count>0)
 					{
 						foreach(DataRow dr in dt1.Rows)
 						{
@@ -138,6 +138,11 @@ public class clsProcessHelper
 									dtTransferDate=dtLastProcess.Date;
 								}
 								bTrans=objPEIII.TransferStart(Convert.ToUInt32(id), Convert.ToDateTime(dtLastProcess), Convert.ToDateTime(dtTransferDate),Convert.ToInt32(Branches));
+							}
+							if(bTrans==false)
+							{
+								string StrTemp=objPEIII.ErrorLog;
+								ObjError.GetErrorMessage(StrTemp,Convert.ToString(vAccountId));
 							}
 						}
 					}

@@ -134,8 +134,8 @@ namespace AttendanceHandlerService
 				}
 				filename = Path.GetFullPath(Path.Combine(baseDir, name));
 				// The name is rejected if, after normalising, the full path escapes the base
-				// folder, for example "..\x".
-				if(!filename.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
+				// folder, for example "..\x", or names the private key kept in it.
+				if(!filename.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase) || filename.Equals(baseDir+"rprk.dll", StringComparison.OrdinalIgnoreCase))
 				{
 					vErrFlag=true;
 					vErrLog="Invalid file name : "+name;
@@ -155,6 +155,10 @@ namespace AttendanceHandlerService
 			}
 			catch (Exception ex)
 			{
+				if(F!=null)
+				{
+					F.Close();
+				}
 				vErrFlag=true;
 				vErrLog=ex.Message;
 				ObjError.GetErrorMessage(ex.Message,"0");

@@ -105,11 +105,11 @@ namespace AttendanceHandlerService
             // A 256-bit block means 32-byte blocks, so sIV must be 32 bytes long.
             RMCrypto.BlockSize = 256;
             RMCrypto.Mode = CipherMode.CBC;
-            ICryptoTransform encryptor = RMCrypto.CreateEncryptor(svKey, svIV);
 
             try
             {
                 ClearErrors();
+                ICryptoTransform encryptor = RMCrypto.CreateEncryptor(svKey, svIV);
                 using (FileStream fsOut = new FileStream(outFile, FileMode.Create))
                 {
                     using (CryptoStream cs = new CryptoStream(fsOut,
@@ -315,10 +315,13 @@ namespace AttendanceHandlerService
         {
             try
             {
+                ClearErrors();
                 this.PubKeyFile = path;
-                StreamWriter sw = new StreamWriter(this.PubKeyFile, false);
-                sw.Write(this.rsa.ToXmlString(false));
-                sw.Close();
+                using (StreamWriter sw = new StreamWriter(this.PubKeyFile, false))
+                {
+                    sw.Write(this.rsa.ToXmlString(false));
+                    sw.Close();
+                }
                 return true;
             }
             catch (Exception ex)
@@ -337,13 +340,15 @@ namespace AttendanceHandlerService
             {
                 ClearErrors();
                 this.PubKeyFile = pubPath;
-                StreamReader sr = new StreamReader(this.PubKeyFile);
-                this.cspp.KeyContainerName = keyName;
-                rsa = new RSACryptoServiceProvider(cspp);
-                string keytxt = sr.ReadToEnd();
-                this.rsa.FromXmlString(keytxt);
-                this.rsa.PersistKeyInCsp = true;
-                sr.Close();
+                using (StreamReader sr = new StreamReader(this.PubKeyFile))
+                {
+                    this.cspp.KeyContainerName = keyName;
+                    rsa = new RSACryptoServiceProvider(cspp);
+                    string keytxt = sr.ReadToEnd();
+                    this.rsa.FromXmlString(keytxt);
+                    this.rsa.PersistKeyInCsp = true;
+                    sr.Close();
+                }
                 return true;
             }
             catch (Exception ex)
@@ -362,9 +367,11 @@ namespace AttendanceHandlerService
             {
                 ClearErrors();
                 PriKeyFile = prkPath;
-                StreamWriter sw = new StreamWriter(this.PriKeyFile, false);
-                sw.Write(this.rsa.ToXmlString(true));
-                sw.Close();
+                using (StreamWriter sw = new StreamWriter(this.PriKeyFile, false))
+                {
+                    sw.Write(this.rsa.ToXmlString(true));
+                    sw.Close();
+                }
                 return true;
             }
             catch (Exception ex)
@@ -384,13 +391,15 @@ namespace AttendanceHandlerService
             {
                 ClearErrors();
                 this.PriKeyFile = kpath;
-                StreamReader sr = new StreamReader(this.PriKeyFile);
-                this.cspp.KeyContainerName = keyName;
-                rsa = new RSACryptoServiceProvider(cspp);
-                string keytxt = sr.ReadToEnd();
-                this.rsa.FromXmlString(keytxt);
-                this.rsa.PersistKeyInCsp = true;
-                sr.Close();
+                using (StreamReader sr = new StreamReader(this.PriKeyFile))
+                {
+                    this.cspp.KeyContainerName = keyName;
+                    rsa = new RSACryptoServiceProvider(cspp);
+                    string keytxt = sr.ReadToEnd();
+                    this.rsa.FromXmlString(keytxt);
+                    this.rsa.PersistKeyInCsp = true;
+                    sr.Close();
+                }
                 return true;
             }
             catch (Exception ex)

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace AttendanceHandler.Tests
 {
-    /// <summary>Attendance upload, last-download times and attendance processing.</summary>
+    /// <summary>Attendance upload, last-download times, attendance processing and SqlHelper's parameters.</summary>
     public class AttendanceTests
     {
         readonly Account acc = new Account();
@@ -35,6 +35,8 @@ namespace AttendanceHandler.Tests
             Assert.Equal("Branchkey is not valid", Upload("GetAttandance", Auth(1, "KEY-2"), "1|101|1|2026-03-02 08:00:00"));
             Assert.Equal("", Upload("GetAttandance", Auth()));
             Assert.Equal(3, Punches().Length);
+            Assert.Equal("Sucess", Upload("GetAttandance", Auth(), "40000|107|40001|2026-03-02 08:00:00"));
+            Assert.Equal(new[] { "40000|40001" }, acc.Rows("Select Machine_num, Verification From Rawattendancelog Where FID=107"));
         }
 
         [Fact]
@@ -44,6 +46,8 @@ namespace AttendanceHandler.Tests
             Assert.Equal("Sucess", Upload("GetAttandanceForWin", acc.BranchKey(2), "3|103|1|2026-03-01 09:00:00", "4|104|1|2026-03-01 09:30:00"));
             Assert.Equal(new[] { "103|2026-03-01 09:00:00|2", "104|2026-03-01 09:30:00|2" }, Punches());
             Assert.Equal("Branchkey is not valid", Upload("GetAttandanceForWin", acc.BranchKey(2, "KEY-1"), "3|103|1|2026-03-02 09:00:00"));
+            Assert.Equal("Sucess", Upload("GetAttandanceForWin", acc.BranchKey(1), "40000|107|40001|2026-03-02 08:00:00"));
+            Assert.Equal(new[] { "40000|40001" }, acc.Rows("Select Machine_num, Verification From Rawattendancelog Where FID=107"));
         }
 
         [Fact]
@@ -100,6 +104,22 @@ namespace AttendanceHandler.Tests
             Assert.Equal(expected, Processed());
             helper.ProcessAttndance();
             Assert.Equal(expected, Processed());
+        }
+
+        [Fact]
+        public void SqlHelper_runs_a_command_with_the_parameters_added_to_it()
+        {
+            var helper = new AttendanceHandlerService.SqlHelper();
+            string cnn = new AttendanceHandlerService.MakeConnectstring().tmSAASString(acc.Id.ToString());
+            helper.AddParameterToSQLCommand("@Id", System.Data.SqlDbType.Int);
+            helper.AddParameterToSQLCommand("@Code", System.Data.SqlDbType.VarChar, 10);
+            helper.SetSQLCommandParameterValue("@Id", 2);
+            helper.SetSQLCommandParameterValue("@Code", "E042");
+            helper.GetExecuteNonQueryByCommand(cnn, "Update Employees Set Emp_Code=@Code Where Id=@Id");
+            Assert.Equal(new[] { "1|E001", "2|E042" }, acc.Rows("Select Id, Emp_Code From Employees Where Branch_Id=1 Order By Id"));
+            helper.AddParameterToSQLCommand("@Id", System.Data.SqlDbType.Int);
+            helper.SetSQLCommandParameterValue("@Id", 2);
+            Assert.Equal("E042", helper.GetExecuteScalarByCommand(cnn, "Select Emp_Code From Employees Where Id=@Id"));
         }
     }
 }

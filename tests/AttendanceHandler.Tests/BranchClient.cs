@@ -8,7 +8,7 @@ using System.Threading;
 using System.Xml;
 using Xunit;
 
-// The service names its request files by the second, so requests go one at a time.
+// Tests go one at a time; the tests of concurrent requests make their own.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AttendanceHandler.Tests
@@ -21,7 +21,7 @@ namespace AttendanceHandler.Tests
     public class BranchClient
     {
         static readonly string Url = Environment.GetEnvironmentVariable("SERVICE_URL") ?? "http://127.0.0.1:8080/AttendanceHandler.asmx";
-        static readonly string Root = Environment.GetEnvironmentVariable("REPO_ROOT") ?? Path.GetFullPath("../../../..");
+        public static readonly string Root = Environment.GetEnvironmentVariable("REPO_ROOT") ?? Path.GetFullPath("../../../..");
         const string Ns = "http://ws1.attendance.example/";
         byte[] key, iv;
 

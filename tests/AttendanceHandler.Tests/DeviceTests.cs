@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Xml;
 using Xunit;
@@ -89,7 +90,10 @@ namespace AttendanceHandler.Tests
         [Fact]
         public void StoreDeviceInfo_stores_the_first_report_and_updates_it_later()
         {
+            string[] Files() => Directory.GetFiles(Path.Combine(BranchClient.Root, "src/XMLFile")).OrderBy(f => f).ToArray();
+            string[] before = Files();
             Assert.Equal("Success", StoreDeviceInfo(acc.BranchKey(), "7|3|1|20|Y|12|340|1|U1"));
+            Assert.Equal(before, Files());
             Assert.Equal("Success", StoreDeviceInfo(acc.BranchKey(), "7|4|0|21|N|13|350|0|U2"));
             Assert.Equal(new[] { "7|4|0|21|N|13|350|0|U2" }, acc.Rows("Select DeviceId, VersionInfo, ConnectionStatus, LastConnTS, AdminSet, " +
                 "EmployeeCount, TransacCount, UploadStatus, UTSID From DeviceInfo"));

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml;
 using Xunit;
 
@@ -80,6 +81,12 @@ namespace AttendanceHandler.Tests
             Assert.Equal("102", Text("/HeartBeatQ/QueueLog[HBID=4]/HBInfo/Data/EnrollLog/DUID"));
             Assert.Equal("2222", Text("/HeartBeatQ/QueueLog[HBID=4]/HBInfo/Data/EnrollLog/PWD"));
             Assert.Null(acc.Client.CallForXml("GetHBQ", "<BranchAccountMaster>" + acc.BranchKey(1, "KEY-2") + "</BranchAccountMaster>"));
+            // Two branch clients asking at once each get the whole queue.
+            var calls = new[] { 1, 2 }.Select(i => Task.Run(() => new BranchClient().CallForXml("GetHBQ",
+                "<BranchAccountMaster>" + acc.BranchKey() + "</BranchAccountMaster>").SelectNodes("/HeartBeatQ/QueueLog").Count)).ToArray();
+            Assert.Equal(new[] { 4, 4 }, calls.Select(t => t.Result));
+            acc.Execute("DROP TABLE EditDeviceLog");
+            Assert.Null(acc.Client.CallForXml("GetHBQ", "<BranchAccountMaster>" + acc.BranchKey() + "</BranchAccountMaster>"));
         }
 
         [Fact]
