@@ -38,7 +38,7 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
 
@@ -68,10 +68,10 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
-                if (!vGetPrivateKey)
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -179,10 +179,10 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
-            string vAccID = "";
+            string vResult = "";
             DateTime vDate = new DateTime(1900, 01, 01, 00, 00, 00, 00);
             try
             {
@@ -210,8 +210,8 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
-                if (!vGetPrivateKey)
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -226,7 +226,7 @@ namespace AttendanceHandlerService
                 string vAccount = "";
                 string vUserNm = "";
                 string vPWd = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -263,10 +263,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -287,14 +287,14 @@ namespace AttendanceHandlerService
                         File.Delete(XMLFilePath);
                         vErrFlag = true;
                         vErrLog = objDataHandler.ErrLog;
-                        vAccID = vErrLog;
+                        vResult = vErrLog;
                     }
                     else
                     {
                         File.Delete(XMLFilePath);
                         vErrFlag = true;
                         vErrLog = "Account Not Found";
-                        vAccID = vErrLog;
+                        vResult = vErrLog;
                     }
                 }
                 else
@@ -307,19 +307,19 @@ namespace AttendanceHandlerService
                             File.Delete(XMLFilePath);
                             vErrFlag = true;
                             vErrLog = objDataHandler.ErrLog;
-                            vAccID = vErrLog;
+                            vResult = vErrLog;
                         }
                         else
                         {
                             File.Delete(XMLFilePath);
                             vErrFlag = true;
                             vErrLog = "UserName/Password not valid";
-                            vAccID = vErrLog;
+                            vResult = vErrLog;
                         }
                     }
                     else
                     {
-                        bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccount));
+                        bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccount));
                         if (!vBCh)
                         {
                             if (objDataHandler.ErrFlag == true)
@@ -327,14 +327,14 @@ namespace AttendanceHandlerService
                                 File.Delete(XMLFilePath);
                                 vErrFlag = true;
                                 vErrLog = objDataHandler.ErrLog;
-                                vAccID = vErrLog;
+                                vResult = vErrLog;
                             }
                             else
                             {
                                 File.Delete(XMLFilePath);
                                 vErrFlag = true;
                                 vErrLog = "Branchkey is not valid";
-                                vAccID = vErrLog;
+                                vResult = vErrLog;
                             }
                         }
                         else
@@ -371,21 +371,21 @@ namespace AttendanceHandlerService
                                         else
                                             LogTS = Convert.ToDateTime(xn.ChildNodes[3].InnerText);
 
-                                        bool InsertEmpDUID = objDataHandler.InsertintoAttandance(Convert.ToInt32(vAccount), EmpId, DUID, SrNo, LogTS, vBranchId);
-                                        if (!InsertEmpDUID)
+                                        bool vAttendanceInserted = objDataHandler.InsertintoAttandance(Convert.ToInt32(vAccount), EmpId, DUID, SrNo, LogTS, vBranchId);
+                                        if (!vAttendanceInserted)
                                         {
                                             if (objDataHandler.ErrFlag == true)
                                             {
                                                 File.Delete(filenm);
                                                 vErrFlag = true;
                                                 vErrLog = objDataHandler.ErrLog;
-                                                vAccID = vErrLog;
+                                                vResult = vErrLog;
                                                 break;
                                             }
                                         }
                                         else
                                         {
-                                            vAccID = "Sucess";
+                                            vResult = "Sucess";
                                         }
                                     }
                                 }
@@ -394,7 +394,7 @@ namespace AttendanceHandlerService
                                     File.Delete(filenm);
                                     vErrFlag = true;
                                     vErrLog = objDataHandler.ErrLog;
-                                    vAccID = vErrLog;
+                                    vResult = vErrLog;
                                 }
                             }
                             else
@@ -426,21 +426,21 @@ namespace AttendanceHandlerService
                                     else
                                         LogTS = Convert.ToDateTime(xn.ChildNodes[3].InnerText);
 
-                                    bool InsertEmpDUID = objDataHandler.InsertintoAttandance(Convert.ToInt32(vAccount), EmpId, DUID, SrNo, LogTS, vBranchId);
-                                    if (!InsertEmpDUID)
+                                    bool vAttendanceInserted = objDataHandler.InsertintoAttandance(Convert.ToInt32(vAccount), EmpId, DUID, SrNo, LogTS, vBranchId);
+                                    if (!vAttendanceInserted)
                                     {
                                         if (objDataHandler.ErrFlag == true)
                                         {
                                             File.Delete(filenm);
                                             vErrFlag = true;
                                             vErrLog = objDataHandler.ErrLog;
-                                            vAccID = vErrLog;
+                                            vResult = vErrLog;
                                             break;
                                         }
                                     }
                                     else
                                     {
-                                        vAccID = "Sucess";
+                                        vResult = "Sucess";
                                     }
 
                                 }
@@ -450,7 +450,7 @@ namespace AttendanceHandlerService
                     }
                 }
                 File.Delete(XMLFilePath);
-                return vAccID;
+                return vResult;
             }
             catch (Exception e)
             {
@@ -467,7 +467,7 @@ namespace AttendanceHandlerService
         {
             string OrgName = "";
             string XMLFilePath = string.Empty;
-            string vAccID = string.Empty;
+            string vResult = string.Empty;
             string filenm = string.Empty;
             string encfile = string.Empty;
             clsProcessOnByte objByte;
@@ -496,7 +496,7 @@ namespace AttendanceHandlerService
                 string vAccount = "";
                 string vUserNm = "";
                 string vPWd = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -533,10 +533,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -557,14 +557,14 @@ namespace AttendanceHandlerService
                         File.Delete(XMLFilePath);
                         vErrFlag = true;
                         vErrLog = objDataHandler.ErrLog;
-                        vAccID = vErrLog;
+                        vResult = vErrLog;
                     }
                     else
                     {
                         File.Delete(XMLFilePath);
                         vErrFlag = true;
                         vErrLog = "Account Not Found";
-                        vAccID = vErrLog;
+                        vResult = vErrLog;
                     }
                 }
                 else
@@ -577,19 +577,19 @@ namespace AttendanceHandlerService
                             File.Delete(XMLFilePath);
                             vErrFlag = true;
                             vErrLog = objDataHandler.ErrLog;
-                            vAccID = vErrLog;
+                            vResult = vErrLog;
                         }
                         else
                         {
                             File.Delete(XMLFilePath);
                             vErrFlag = true;
                             vErrLog = "UserName/Password not valid";
-                            vAccID = vErrLog;
+                            vResult = vErrLog;
                         }
                     }
                     else
                     {
-                        bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccount));
+                        bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccount));
                         if (!vBCh)
                         {
                             if (objDataHandler.ErrFlag == true)
@@ -597,14 +597,14 @@ namespace AttendanceHandlerService
                                 File.Delete(XMLFilePath);
                                 vErrFlag = true;
                                 vErrLog = objDataHandler.ErrLog;
-                                vAccID = vErrLog;
+                                vResult = vErrLog;
                             }
                             else
                             {
                                 File.Delete(XMLFilePath);
                                 vErrFlag = true;
                                 vErrLog = "Branchkey is not valid";
-                                vAccID = vErrLog;
+                                vResult = vErrLog;
                             }
                         }
                         else
@@ -641,21 +641,21 @@ namespace AttendanceHandlerService
                                 {
                                     if (objDataHandler.ErrFlag == false)
                                     {
-                                        bool ti = objDataHandler.InsertDownloadTemplate(TemplateId, TemplateName, Template, password, vBranchId, vAccountId);
-                                        if (!ti)
+                                        bool vTemplateInserted = objDataHandler.InsertDownloadTemplate(TemplateId, TemplateName, Template, password, vBranchId, vAccountId);
+                                        if (!vTemplateInserted)
                                         {
                                             if (objDataHandler.ErrFlag == true)
                                             {
                                                 File.Delete(XMLFilePath);
                                                 vErrFlag = true;
                                                 vErrLog = objDataHandler.ErrLog;
-                                                vAccID = vErrLog;
+                                                vResult = vErrLog;
                                                 break;
                                             }
                                         }
                                         else
                                         {
-                                            vAccID = "Sucess";
+                                            vResult = "Sucess";
                                         }
                                     }
                                     else
@@ -663,7 +663,7 @@ namespace AttendanceHandlerService
                                         File.Delete(XMLFilePath);
                                         vErrFlag = true;
                                         vErrLog = objDataHandler.ErrLog;
-                                        vAccID = vErrLog;
+                                        vResult = vErrLog;
                                         break;
                                     }
                                 }
@@ -672,7 +672,7 @@ namespace AttendanceHandlerService
                     }
                 }
                 File.Delete(XMLFilePath);
-                return vAccID;
+                return vResult;
             }
             catch (Exception e)
             {
@@ -690,7 +690,6 @@ namespace AttendanceHandlerService
             string FilePath = string.Empty;
             string DataXMLFile = string.Empty;
             string EncryptedFileName = "";
-            string RPK = "";
             try
             {
                 string vChkAccUnPwd = this.CheckAccountIdUserNamePassword(f);
@@ -716,7 +715,6 @@ namespace AttendanceHandlerService
                     DataXMLFile = objDataHandler.GenerateLogXMLFile(dt);
                     EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
-                    RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
                     objEncryptor.sKey = vKey;
                     objEncryptor.sIV = vIV;
@@ -762,7 +760,6 @@ namespace AttendanceHandlerService
             string FilePath = string.Empty;
             string DataXMLFile = string.Empty;
             string EncryptedFileName = "";
-            string RPK = "";
             try
             {
                 string vChkAccUnPwd = this.CheckAccountIdUserNamePassword(f);
@@ -788,7 +785,6 @@ namespace AttendanceHandlerService
                     DataXMLFile = objDataHandler.GenerateAllBranchXMLFile(dt);
                     EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
-                    RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
                     objEncryptor.sKey = vKey;
                     objEncryptor.sIV = vIV;
@@ -834,10 +830,6 @@ namespace AttendanceHandlerService
             string FilePath = "";
             string DataXMLFile = string.Empty;
             string EncryptedFileName = string.Empty;
-            string RPK = "";
-            byte[] bHFlag = new byte[1];
-            byte[] bPH = new byte[2];
-            byte[] bPM = new byte[3];
             try
             {
                 string vChkBA = CheckBranchAccount(f);
@@ -849,7 +841,7 @@ namespace AttendanceHandlerService
                     return null;
                 }
 
-                DataTable dt = objDataHandler.GetBranchEmployee(Convert.ToInt32(vBranchId), Convert.ToInt32(vAccountId));
+                DataTable dt = objDataHandler.GetBranchEmployee(vBranchId, vAccountId);
                 if (dt == null)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -865,7 +857,6 @@ namespace AttendanceHandlerService
                     DataXMLFile = objDataHandler.GenerateEmpXMLFile(dt);
                     EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
-                    RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
                     objEncryptor.sKey = vKey;
                     objEncryptor.sIV = vIV;
@@ -910,7 +901,6 @@ namespace AttendanceHandlerService
             string FilePath = "";
             string DataXMLFile = string.Empty;
             string EncryptedFileName = string.Empty;
-            string RPK = "";
             try
             {
                 string vChkBA = CheckBranchAccount(f);
@@ -937,7 +927,6 @@ namespace AttendanceHandlerService
                     DataXMLFile = objDataHandler.GenerateEmpTemplateXMLFile(dt);
                     EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
-                    RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
                     objEncryptor.sKey = vKey;
                     objEncryptor.sIV = vIV;
@@ -983,7 +972,7 @@ namespace AttendanceHandlerService
             string XMLFilePath = string.Empty;
             string vResult = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
 
@@ -1013,10 +1002,10 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
-                if (!vGetPrivateKey)
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -1033,7 +1022,7 @@ namespace AttendanceHandlerService
                 string vAccId = "";
                 string vUserNm = "";
                 string vPWd = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -1070,10 +1059,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -1124,7 +1113,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccId));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccId));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -1187,8 +1176,8 @@ namespace AttendanceHandlerService
                             }
                             else
                             {
-                                bool d2 = objDataHandler.InsertDev(DeviceId, DuplicateId, Model, SrNo, DeviceTypeId, vBranchId, vAccountId);
-                                if (!d2)
+                                bool vDeviceSaved = objDataHandler.InsertDev(DeviceId, DuplicateId, Model, SrNo, DeviceTypeId, vBranchId, vAccountId);
+                                if (!vDeviceSaved)
                                 {
                                     if (objDataHandler.ErrFlag == true)
                                     {
@@ -1205,8 +1194,8 @@ namespace AttendanceHandlerService
                         }
                         else
                         {
-                            bool d2 = objDataHandler.UpdateDev(DeviceId, DuplicateId, Model, SrNo, DeviceTypeId, vBranchId, vAccountId);
-                            if (!d2)
+                            bool vDeviceSaved = objDataHandler.UpdateDev(DeviceId, DuplicateId, Model, SrNo, DeviceTypeId, vBranchId, vAccountId);
+                            if (!vDeviceSaved)
                             {
                                 if (objDataHandler.ErrFlag == true)
                                 {
@@ -1244,7 +1233,7 @@ namespace AttendanceHandlerService
             string XMLFilePath = string.Empty;
             string vResult = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
             try
@@ -1273,10 +1262,10 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
-                if (!vGetPrivateKey)
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -1293,7 +1282,7 @@ namespace AttendanceHandlerService
                 string vAccount = "";
                 string vUserNm = "";
                 string vPWd = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -1330,10 +1319,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -1388,7 +1377,7 @@ namespace AttendanceHandlerService
                     else
                     {
 
-                        bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccount));
+                        bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccount));
                         if (!vBCh)
                         {
                             if (objDataHandler.ErrFlag == true)
@@ -1424,8 +1413,8 @@ namespace AttendanceHandlerService
                                 else
                                     vDUID = Convert.ToInt32(xn.ChildNodes[1].InnerText);
 
-                                bool CheckDevice = objDataHandler.UpdateEmpDUID(vEmpId, vDUID, vAccountId);
-                                if (!CheckDevice)
+                                bool vDUIDUpdated = objDataHandler.UpdateEmpDUID(vEmpId, vDUID, vAccountId);
+                                if (!vDUIDUpdated)
                                 {
                                     if (objDataHandler.ErrFlag == true)
                                     {
@@ -1463,12 +1452,11 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
-            string vAccID = "";
+            string vResult = "";
             DateTime vDate = new DateTime(1900, 01, 01, 00, 00, 00, 00);
-            DateTime vToDate = new DateTime(1900, 01, 01, 00, 00, 00, 00);
             try
             {
                 encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
@@ -1495,8 +1483,8 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
-                if (!vGetPrivateKey)
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -1509,7 +1497,7 @@ namespace AttendanceHandlerService
 
                 File.Delete(OrgName);
                 string vAccount = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -1529,10 +1517,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -1553,19 +1541,19 @@ namespace AttendanceHandlerService
                         File.Delete(XMLFilePath);
                         vErrFlag = true;
                         vErrLog = objDataHandler.ErrLog;
-                        vAccID = vErrLog;
+                        vResult = vErrLog;
                     }
                     else
                     {
                         File.Delete(XMLFilePath);
                         vErrFlag = true;
                         vErrLog = "Account Not Found";
-                        vAccID = vErrLog;
+                        vResult = vErrLog;
                     }
                 }
                 else
                 {
-                    bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccount));
+                    bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccount));
                     if (!vBCh)
                     {
                         if (objDataHandler.ErrFlag == true)
@@ -1573,19 +1561,18 @@ namespace AttendanceHandlerService
                             File.Delete(XMLFilePath);
                             vErrFlag = true;
                             vErrLog = objDataHandler.ErrLog;
-                            vAccID = vErrLog;
+                            vResult = vErrLog;
                         }
                         else
                         {
                             File.Delete(XMLFilePath);
                             vErrFlag = true;
                             vErrLog = "Branchkey is not valid";
-                            vAccID = vErrLog;
+                            vResult = vErrLog;
                         }
                     }
                     else
                     {
-                        vToDate = DateTime.Now;
                         vDate = objDataHandler.GetLastDownloadTS(vBranchId, Convert.ToInt32(vAccount));
                         if (vDate.ToString("yyyy-MM-dd HH:mm:ss") == "1900-01-01 00:00:00")
                         {
@@ -1618,21 +1605,21 @@ namespace AttendanceHandlerService
                                     else
                                         LogTS = Convert.ToDateTime(xn.ChildNodes[3].InnerText);
 
-                                    bool InsertEmpDUID = objDataHandler.InsertintoAttandance(Convert.ToInt32(vAccount), EmpId, DUID, SrNo, LogTS, vBranchId);
-                                    if (!InsertEmpDUID)
+                                    bool vAttendanceInserted = objDataHandler.InsertintoAttandance(Convert.ToInt32(vAccount), EmpId, DUID, SrNo, LogTS, vBranchId);
+                                    if (!vAttendanceInserted)
                                     {
                                         if (objDataHandler.ErrFlag == true)
                                         {
                                             File.Delete(filenm);
                                             vErrFlag = true;
                                             vErrLog = objDataHandler.ErrLog;
-                                            vAccID = vErrLog;
+                                            vResult = vErrLog;
                                             break;
                                         }
                                     }
                                     else
                                     {
-                                        vAccID = "Sucess";
+                                        vResult = "Sucess";
                                     }
                                 }
                             }
@@ -1641,7 +1628,7 @@ namespace AttendanceHandlerService
                                 File.Delete(filenm);
                                 vErrFlag = true;
                                 vErrLog = objDataHandler.ErrLog;
-                                vAccID = vErrLog;
+                                vResult = vErrLog;
                             }
                         }
                         else
@@ -1673,21 +1660,21 @@ namespace AttendanceHandlerService
                                 else
                                     LogTS = Convert.ToDateTime(xn.ChildNodes[3].InnerText);
 
-                                bool InsertEmpDUID = objDataHandler.InsertintoAttandance(Convert.ToInt32(vAccount), EmpId, DUID, SrNo, LogTS, vBranchId);
-                                if (!InsertEmpDUID)
+                                bool vAttendanceInserted = objDataHandler.InsertintoAttandance(Convert.ToInt32(vAccount), EmpId, DUID, SrNo, LogTS, vBranchId);
+                                if (!vAttendanceInserted)
                                 {
                                     if (objDataHandler.ErrFlag == true)
                                     {
                                         File.Delete(filenm);
                                         vErrFlag = true;
                                         vErrLog = objDataHandler.ErrLog;
-                                        vAccID = vErrLog;
+                                        vResult = vErrLog;
                                         break;
                                     }
                                 }
                                 else
                                 {
-                                    vAccID = "Sucess";
+                                    vResult = "Sucess";
                                 }
 
                             }
@@ -1696,7 +1683,7 @@ namespace AttendanceHandlerService
                     }
                 }
                 File.Delete(XMLFilePath);
-                return vAccID;
+                return vResult;
             }
             catch (Exception e)
             {
@@ -1712,7 +1699,6 @@ namespace AttendanceHandlerService
         public string GetLastDownloadTimeStamp(byte[] f)
         {
             string RPK = "";
-            string OrgName = "";
             string XMLFilePath = string.Empty;
 
             try
@@ -1763,10 +1749,9 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
-            string vAccID = "";
             try
             {
                 encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
@@ -1793,10 +1778,10 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
-                if (!vGetPrivateKey)
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -1809,7 +1794,7 @@ namespace AttendanceHandlerService
 
                 File.Delete(OrgName);
                 string vAccount = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -1829,10 +1814,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -1864,7 +1849,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccount));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccount));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -1926,7 +1911,7 @@ namespace AttendanceHandlerService
             string XMLFilePath = string.Empty;
             string vResult = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
             try
@@ -1955,10 +1940,10 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
-                if (!vGetPrivateKey)
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -1975,7 +1960,7 @@ namespace AttendanceHandlerService
                 string vAccount = "";
                 string vUserNm = "";
                 string vPWd = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -2012,10 +1997,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -2069,7 +2054,7 @@ namespace AttendanceHandlerService
                     else
                     {
 
-                        bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccount));
+                        bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccount));
                         if (!vBCh)
                         {
                             if (objDataHandler.ErrFlag == true)
@@ -2115,8 +2100,8 @@ namespace AttendanceHandlerService
                                 else
                                     TMId = Convert.ToInt32(xn.ChildNodes[3].InnerText);
 
-                                bool CheckDevice = objDataHandler.UpdateSyncEmpDUID(vEmpId, vDUID, TMId, vAccountId);
-                                if (!CheckDevice)
+                                bool vDUIDUpdated = objDataHandler.UpdateSyncEmpDUID(vEmpId, vDUID, TMId, vAccountId);
+                                if (!vDUIDUpdated)
                                 {
                                     if (objDataHandler.ErrFlag == true)
                                     {
@@ -2153,7 +2138,6 @@ namespace AttendanceHandlerService
             string FilePath = string.Empty;
             string DataXMLFile = string.Empty;
             string EncryptedFileName = "";
-            string RPK = "";
             try
             {
                 string vChkAccUnPwd = this.CheckAccountIdUserNamePassword(f);
@@ -2179,7 +2163,6 @@ namespace AttendanceHandlerService
                     DataXMLFile = objDataHandler.GenerateAllRegionXMLFile(dt);
                     EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
-                    RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
                     objEncryptor.sKey = vKey;
                     objEncryptor.sIV = vIV;
@@ -2222,7 +2205,6 @@ namespace AttendanceHandlerService
             string FilePath = string.Empty;
             string DataXMLFile = string.Empty;
             string EncryptedFileName = "";
-            string RPK = "";
             try
             {
                 string vChkAccUnPwd = this.CheckAccountIdUserNamePassword(f);
@@ -2248,7 +2230,6 @@ namespace AttendanceHandlerService
                     DataXMLFile = objDataHandler.GenerateAllBranchRegionXMLFile(dt);
                     EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
-                    RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
                     objEncryptor.sKey = vKey;
                     objEncryptor.sIV = vIV;
@@ -2292,18 +2273,15 @@ namespace AttendanceHandlerService
         {
             string vStr = string.Empty;
             int vAccId = 0;
-            DateTime vToDate = new DateTime(1900, 01, 01, 00, 00, 00, 00);
             try
             {
                 string[] vS1;
                 int vBranchId;
-                string via = vGetStatus;
-                vS1 = via.Split(new char[] { '_' });
-                vAccId = Convert.ToInt32(vS1[0].ToString());
-                vBranchId = Convert.ToInt32(vS1[1].ToString());
+                vS1 = vGetStatus.Split(new char[] { '_' });
+                vAccId = Convert.ToInt32(vS1[0]);
+                vBranchId = Convert.ToInt32(vS1[1]);
 
 
-                vToDate = DateTime.Now;
                 bool vChkAccId = objDataHandler.CheckAccId(vAccId);
                 if (!vChkAccId)
                 {
@@ -2379,12 +2357,10 @@ namespace AttendanceHandlerService
             string FilePath = "";
             string DataXMLFile = string.Empty;
             string EncryptedFileName = string.Empty;
-            string RPK = "";
-            DateTime vToDate = DateTime.Now;
             try
             {
-                string vChkAccUnPwd = this.VerifyBranchKey(f);
-                if (vChkAccUnPwd != "Sucess")
+                string vChkBranchKey = this.VerifyBranchKey(f);
+                if (vChkBranchKey != "Sucess")
                 {
                     if (this.vErrFlag == true)
                         this.vErrFlag = true;
@@ -2393,13 +2369,11 @@ namespace AttendanceHandlerService
                 }
 
 
-                vToDate = DateTime.Now;
                 DataXMLFile = objHb.GenrateHeartBeatXML(vAccountId, vBranchId);
 
                 EncryptedFileName = "enc" + vAccountId + vBranchId + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
 
                 FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
-                RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                 objEncryptor.sKey = vKey;
                 objEncryptor.sIV = vIV;
 
@@ -2451,7 +2425,7 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
 
@@ -2483,8 +2457,8 @@ namespace AttendanceHandlerService
 
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
-                if (!vGetPrivateKey)
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -2499,7 +2473,7 @@ namespace AttendanceHandlerService
                 File.Delete(OrgName);
 
                 string vAccount = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -2521,10 +2495,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -2558,7 +2532,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccount));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccount));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -2672,14 +2646,14 @@ namespace AttendanceHandlerService
                                         }
                                         else
                                         {
-                                            Devices.Device dvf = new Devices.Device(vAccountId);
-                                            bool devD = dvf.UpdateDevRequestData(HB_LogId);
-                                            if (!devD)
+                                            Devices.Device objDev = new Devices.Device(vAccountId);
+                                            bool vRequestUpdated = objDev.UpdateDevRequestData(HB_LogId);
+                                            if (!vRequestUpdated)
                                             {
-                                                if (dvf.ErrorFlag == true)
+                                                if (objDev.ErrorFlag == true)
                                                 {
                                                     File.Delete(XMLFilePath);
-                                                    vErrLog = dvf.ErrorLog;
+                                                    vErrLog = objDev.ErrorLog;
                                                     ObjError.GetErrorMessage("StoreRequestLog --> UpdateDevRequestData : " + vErrLog, Convert.ToString(vAccountId));
                                                 }
                                             }
@@ -2754,8 +2728,8 @@ namespace AttendanceHandlerService
                     else
                         Type = xn.ChildNodes[8].InnerText;
 
-                    bool docc = objDataHandler.StoreTransferConflict(TransLogId, EmpId, DUID, FBranchId, FromBranch, ToBranch, TBranchId, StartTime, vAccountId);
-                    if (!docc)
+                    bool vConflictStored = objDataHandler.StoreTransferConflict(TransLogId, EmpId, DUID, FBranchId, FromBranch, ToBranch, TBranchId, StartTime, vAccountId);
+                    if (!vConflictStored)
                     {
                         if (objDataHandler.ErrFlag == true)
                         {
@@ -2818,8 +2792,8 @@ namespace AttendanceHandlerService
                         else
                             ErrorMessage = xn.ChildNodes[2].InnerText;
                     }
-                    var vcr = objHb.StoreHBQLog(TransLogId, ErrorMessage, vAccountId);
-                    if (!vcr)
+                    var vLogStored = objHb.StoreHBQLog(TransLogId, ErrorMessage, vAccountId);
+                    if (!vLogStored)
                     {
                         if (objHb.ErrFlag == true)
                         {
@@ -3002,7 +2976,7 @@ namespace AttendanceHandlerService
 
                 File.Delete(OrgName);
                 string vAccount = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -3023,10 +2997,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -3058,7 +3032,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccount));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccount));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -3105,13 +3079,13 @@ namespace AttendanceHandlerService
                         else
                             password = xn.ChildNodes[3].InnerText;
 
-                        bool isDupTemId = objDataHandler.CheckDwnTemp(TemplateId, TemplateName, Convert.ToInt32(vBranchName), vAccountId);
+                        bool isDupTemId = objDataHandler.CheckDwnTemp(TemplateId, TemplateName, Convert.ToInt32(vBranchIdText), vAccountId);
                         if (!isDupTemId)
                         {
                             if (objDataHandler.ErrFlag == false)
                             {
-                                bool ti = objDataHandler.InsertDownloadTemplate(TemplateId, TemplateName, Template, password, Convert.ToInt32(vBranchName), vAccountId);
-                                if (!ti)
+                                bool vTemplateInserted = objDataHandler.InsertDownloadTemplate(TemplateId, TemplateName, Template, password, Convert.ToInt32(vBranchIdText), vAccountId);
+                                if (!vTemplateInserted)
                                 {
                                     if (objDataHandler.ErrFlag == true)
                                     {
@@ -3138,8 +3112,8 @@ namespace AttendanceHandlerService
                         }
                         else
                         {
-                            bool si = objDataHandler.UpdateDownloadTemplate(TemplateId, TemplateName, Template, password, Convert.ToInt32(vBranchName), vAccountId);
-                            if (!si)
+                            bool vTemplateUpdated = objDataHandler.UpdateDownloadTemplate(TemplateId, TemplateName, Template, password, Convert.ToInt32(vBranchIdText), vAccountId);
+                            if (!vTemplateUpdated)
                             {
                                 if (objDataHandler.ErrFlag == true)
                                 {
@@ -3203,7 +3177,7 @@ namespace AttendanceHandlerService
                 string vAccount = "";
                 string vUserNm = "";
                 string vPWd = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -3236,10 +3210,10 @@ namespace AttendanceHandlerService
                 AccNode = XmlLogDoc.SelectNodes("/AccountMaster/BranchId");
                 foreach (XmlNode xn in AccNode)
                 {
-                    if (xn.InnerText == null) { vBranchName = ""; File.Delete(OrgName); vErrFlag = true; vErrLog = "Invalid or Empty Branch"; }
+                    if (xn.InnerText == null) { vBranchIdText = ""; File.Delete(OrgName); vErrFlag = true; vErrLog = "Invalid or Empty Branch"; }
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -3308,11 +3282,11 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                if (vBranchName == string.Empty)
+                if (vBranchIdText == string.Empty)
                 {
-                    clsCheckUserBranchAndRoll cbr1 = new clsCheckUserBranchAndRoll(Convert.ToInt32(vUserId), vAccountId);
-                    bool u1 = cbr1.CheckUserRights();
-                    if (!u1)
+                    clsCheckUserBranchAndRoll cbr1 = new clsCheckUserBranchAndRoll(vUserId, vAccountId);
+                    bool vHasRights = cbr1.CheckUserRights();
+                    if (!vHasRights)
                     {
                         if (cbr1.ErrFlag == true)
                         {
@@ -3330,9 +3304,9 @@ namespace AttendanceHandlerService
                     File.Delete(XMLFilePath);
                     return "Success";
                 }
-                clsCheckUserBranchAndRoll cbr = new clsCheckUserBranchAndRoll(Convert.ToInt32(vUserId), vAccountId);
-                bool u = cbr.CheckUserBranch(vBranchId);
-                if (!u)
+                clsCheckUserBranchAndRoll cbr = new clsCheckUserBranchAndRoll(vUserId, vAccountId);
+                bool vHasBranch = cbr.CheckUserBranch(vBranchId);
+                if (!vHasBranch)
                 {
                     if (cbr.ErrFlag == true)
                     {
@@ -3349,8 +3323,8 @@ namespace AttendanceHandlerService
                 }
                 else
                 {
-                    bool u1 = cbr.CheckUserRights();
-                    if (!u1)
+                    bool vHasRights = cbr.CheckUserRights();
+                    if (!vHasRights)
                     {
                         if (cbr.ErrFlag == true)
                         {
@@ -3386,7 +3360,6 @@ namespace AttendanceHandlerService
             string FilePath = string.Empty;
             string DataXMLFile = string.Empty;
             string EncryptedFileName = "";
-            string RPK = "";
             try
             {
                 string vChkAccUnPwd = this.CheckAccUNPwd(f);
@@ -3414,7 +3387,6 @@ namespace AttendanceHandlerService
                     DataXMLFile = objDataHandler.GenerateLogXMLFile(dt);
                     EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
-                    RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
                     objEncryptor.sKey = vKey;
                     objEncryptor.sIV = vIV;
@@ -3500,7 +3472,7 @@ namespace AttendanceHandlerService
             string XMLFilePath = string.Empty;
             string vResult = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
 
@@ -3530,8 +3502,8 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
-                if (!vGetPrivateKey)
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -3545,7 +3517,7 @@ namespace AttendanceHandlerService
                 File.Delete(OrgName);
 
                 string vAccId = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -3566,10 +3538,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -3604,7 +3576,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccId));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccId));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -3750,7 +3722,7 @@ namespace AttendanceHandlerService
             string XMLFilePath = string.Empty;
             string vResult = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
 
@@ -3780,8 +3752,8 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
-                if (!vGetPrivateKey)
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -3795,7 +3767,7 @@ namespace AttendanceHandlerService
                 File.Delete(OrgName);
 
                 string vAccId = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 string vVersion = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
@@ -3817,10 +3789,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -3864,7 +3836,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccId));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccId));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -3965,7 +3937,7 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
             try
@@ -3994,8 +3966,8 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
-                if (!vGetPrivateKey)
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -4009,7 +3981,7 @@ namespace AttendanceHandlerService
                 File.Delete(OrgName);
 
                 string vAccId = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -4030,10 +4002,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -4068,7 +4040,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccId));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccId));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -4139,8 +4111,8 @@ namespace AttendanceHandlerService
                             {
 
                                 Devices.Device objDev = new Devices.Device(vAccountId);
-                                var bs = objDev.AddDevice(Model, Name, Convert.ToInt32(SrNo), Convert.ToInt32(DevType), vBranchId, System.DateTime.Now);
-                                if (!bs)
+                                var vDeviceAdded = objDev.AddDevice(Model, Name, Convert.ToInt32(SrNo), Convert.ToInt32(DevType), vBranchId, System.DateTime.Now);
+                                if (!vDeviceAdded)
                                 {
                                     if (objDev.ErrorFlag == true)
                                     {
@@ -4182,11 +4154,10 @@ namespace AttendanceHandlerService
             string FilePath = string.Empty;
             string DataXMLFile = string.Empty;
             string EncryptedFileName = "";
-            string RPK = "";
             try
             {
-                string vChkAccUnPwd = this.VerifyBranchKey(f);
-                if (vChkAccUnPwd != "Sucess")
+                string vChkBranchKey = this.VerifyBranchKey(f);
+                if (vChkBranchKey != "Sucess")
                 {
                     if (this.vErrFlag == true)
                         this.vErrFlag = true;
@@ -4194,7 +4165,7 @@ namespace AttendanceHandlerService
                     return null;
                 }
 
-                DataTable dt = objDataHandler.GetAllDevice(Convert.ToInt32(vBranchId), Convert.ToInt32(vAccountId));
+                DataTable dt = objDataHandler.GetAllDevice(vBranchId, vAccountId);
                 if (dt == null)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -4209,7 +4180,6 @@ namespace AttendanceHandlerService
                     DataXMLFile = objDataHandler.GenerateDeviceXMLFile(dt);
                     EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
-                    RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
 
                     objEncryptor.sKey = vKey;
                     objEncryptor.sIV = vIV;
@@ -4254,7 +4224,6 @@ namespace AttendanceHandlerService
             string FilePath = "";
             string DataXMLFile = string.Empty;
             string EncryptedFileName = string.Empty;
-            string RPK = "";
             try
             {
                 string vChkBA = this.CheckBranchAccount(f);
@@ -4266,7 +4235,7 @@ namespace AttendanceHandlerService
                     return null;
                 }
 
-                DataTable dt = objDataHandler.GetDevice(Convert.ToInt32(vBranchId), Convert.ToInt32(vAccountId));
+                DataTable dt = objDataHandler.GetDevice(vBranchId, vAccountId);
                 if (dt == null)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -4285,7 +4254,6 @@ namespace AttendanceHandlerService
                         ObjError.GetErrorMessage("GenerateDevXMLFile : " + objDataHandler.ErrLog, Convert.ToString(vAccountId));
                     EncryptedFileName = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
                     FilePath = HostingEnvironment.MapPath("~/XMLFile/") + EncryptedFileName;
-                    RPK = HostingEnvironment.MapPath("~/XMLFile/") + "rprk.dll";
                     objEncryptor.sKey = vKey;
                     objEncryptor.sIV = vIV;
                     bool vIsDataFileEncryptedOk = objEncryptor.EncryptAESFile(DataXMLFile, FilePath);
@@ -4331,10 +4299,9 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
-            string vAccID = "";
             try
             {
                 encfile = "enc" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".enc";
@@ -4360,10 +4327,10 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
-                if (!vGetPrivateKey)
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -4377,7 +4344,7 @@ namespace AttendanceHandlerService
                 File.Delete(OrgName);
                 string vAccount = "";
 
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -4399,10 +4366,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
 
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
@@ -4435,7 +4402,7 @@ namespace AttendanceHandlerService
                         return vErrLog;
                     }
                 }
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccount));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccount));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -4498,7 +4465,7 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
 
@@ -4528,8 +4495,8 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
-                if (!vGetPrivateKey)
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -4544,7 +4511,7 @@ namespace AttendanceHandlerService
 
                 string vAccId = "";
 
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -4566,10 +4533,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
 
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
@@ -4604,7 +4571,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccId));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccId));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -4666,9 +4633,9 @@ namespace AttendanceHandlerService
                         else
                             ApplicationEndTS = Convert.ToDateTime(xn.ChildNodes[6].InnerText);
 
-                        bool kk = objDataHandler.StoreSuperLogTS(vBranchId, ApplicationVersion, DeviceMode, BiometricMode, EmpStatus, CompanyStatus,
+                        bool vStored = objDataHandler.StoreSuperLogTS(vBranchId, ApplicationVersion, DeviceMode, BiometricMode, EmpStatus, CompanyStatus,
                           ApplicationStartTS, ApplicationEndTS, vAccountId);
-                        if (!kk)
+                        if (!vStored)
                         {
                             if (objDataHandler.ErrFlag == true)
                             {
@@ -4706,7 +4673,7 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
 
@@ -4736,8 +4703,8 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
-                if (!vGetPrivateKey)
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -4751,7 +4718,7 @@ namespace AttendanceHandlerService
                 File.Delete(OrgName);
 
                 string vAccId = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -4773,10 +4740,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
 
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
@@ -4811,7 +4778,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccId));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccId));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -4848,8 +4815,8 @@ namespace AttendanceHandlerService
                         else
                             LogTS = xn.ChildNodes[1].InnerText;
 
-                        bool kk = objDataHandler.StoreDevAdminlog(vBranchId, Convert.ToInt32(LogId), Convert.ToInt32(LogTS), vAccountId);
-                        if (!kk)
+                        bool vStored = objDataHandler.StoreDevAdminlog(vBranchId, Convert.ToInt32(LogId), Convert.ToInt32(LogTS), vAccountId);
+                        if (!vStored)
                         {
                             if (objDataHandler.ErrFlag == true)
                             {
@@ -4887,7 +4854,7 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
 
@@ -4917,10 +4884,10 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
-                if (!vGetPrivateKey)
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -5042,7 +5009,7 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
 
@@ -5072,10 +5039,10 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + DateTime.Now.ToString("yyyyMMddHHmmss") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
-                if (!vGetPrivateKey)
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -5090,7 +5057,7 @@ namespace AttendanceHandlerService
                 string vAccount = "";
                 string vUserNm = "";
                 string vPWd = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -5127,10 +5094,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -5182,7 +5149,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccount));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccount));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
@@ -5220,7 +5187,7 @@ namespace AttendanceHandlerService
             string OrgName = "";
             string XMLFilePath = string.Empty;
             bool vGetFlag = false;
-            bool vGetPrivateKey = false;
+            bool vDecrypted = false;
             string encfile = string.Empty;
             string filenm = string.Empty;
 
@@ -5252,10 +5219,10 @@ namespace AttendanceHandlerService
                 }
                 filenm = "XML" + System.DateTime.Now.ToString("yyyyMMddHHmmssFF") + Guid.NewGuid().ToString("N") + ".xml";
                 XMLFilePath = System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/") + filenm;
-                vGetPrivateKey = objEncryptor.DecryptFile(OrgName, XMLFilePath);
+                vDecrypted = objEncryptor.DecryptFile(OrgName, XMLFilePath);
                 vKey = objEncryptor.sKey;
                 vIV = objEncryptor.sIV;
-                if (!vGetPrivateKey)
+                if (!vDecrypted)
                 {
                     if (objEncryptor.ErrFlag == true)
                     {
@@ -5269,7 +5236,7 @@ namespace AttendanceHandlerService
 
                 File.Delete(OrgName);
                 string vAccount = "";
-                string vBranchName = "";
+                string vBranchIdText = "";
                 string vBranchKey = "";
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
@@ -5289,10 +5256,10 @@ namespace AttendanceHandlerService
                 foreach (XmlNode xn in AccNode)
                 {
                     if (xn.InnerText == null)
-                        vBranchName = "";
+                        vBranchIdText = "";
                     else
                     {
-                        vBranchName = xn.InnerText;
+                        vBranchIdText = xn.InnerText;
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
@@ -5326,7 +5293,7 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchName), vBranchKey, Convert.ToInt32(vAccount));
+                bool vBCh = objDataHandler.CheckBranchKey(Convert.ToInt32(vBranchIdText), vBranchKey, Convert.ToInt32(vAccount));
                 if (!vBCh)
                 {
                     if (objDataHandler.ErrFlag == true)
