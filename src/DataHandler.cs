@@ -197,7 +197,6 @@ namespace AttendanceHandlerService
 
         public string CreateHash(string vPassWord)
         {
-            string vPwdHash = "";
             try
             {
                 byte[] salt = Encoding.UTF8.GetBytes("SALT_PLACEHOLDER");
@@ -216,8 +215,7 @@ namespace AttendanceHandlerService
                 csEncrypt.Write(pswrdStrByteArray, 0, pswrdStrByteArray.Length);
                 csEncrypt.Close();
                 byte[] encrypted = msEncrypt.ToArray();
-                vPwdHash = Convert.ToBase64String(encrypted);
-                return vPwdHash;
+                return Convert.ToBase64String(encrypted);
             }
             catch (Exception ex)
             {
@@ -283,9 +281,9 @@ namespace AttendanceHandlerService
             SqlConnection cnn = objSQLHelper.OpenDatabaseConnection(connectionString);
             try
             {
-                DataTable tblMachineInfo = new DataTable();
-                tblMachineInfo.Columns.Add("BranchId", typeof(int));
-                tblMachineInfo.Columns.Add("BranchName");
+                DataTable tblBranch = new DataTable();
+                tblBranch.Columns.Add("BranchId", typeof(int));
+                tblBranch.Columns.Add("BranchName");
 
                 string sqlqry;
                 sqlqry = "Select id,Branch_Name From Branch_Master";
@@ -293,10 +291,10 @@ namespace AttendanceHandlerService
                 SqlDataReader dr = objSQLHelper.GetReaderBySQL(cnn, sqlqry);
                 while (dr.Read())
                 {
-                    tblMachineInfo.Rows.Add(dr["id"], dr["Branch_Name"]);
+                    tblBranch.Rows.Add(dr["id"], dr["Branch_Name"]);
                 }
                 dr.Close();
-                return tblMachineInfo;
+                return tblBranch;
             }
             catch (Exception ex)
             {
@@ -317,11 +315,11 @@ namespace AttendanceHandlerService
             SqlConnection cnn = objSQLHelper.OpenDatabaseConnection(connectionString);
             try
             {
-                DataTable tblTeminalInfo = new DataTable();
-                tblTeminalInfo.Columns.Add("BranchId", typeof(int));
-                tblTeminalInfo.Columns.Add("BranchName");
-                tblTeminalInfo.Columns.Add("BranchCode");
-                tblTeminalInfo.Columns.Add("BranchKey");
+                DataTable tblBranch = new DataTable();
+                tblBranch.Columns.Add("BranchId", typeof(int));
+                tblBranch.Columns.Add("BranchName");
+                tblBranch.Columns.Add("BranchCode");
+                tblBranch.Columns.Add("BranchKey");
 
                 string sqlqry;
                 sqlqry = "Select Id,Branch_Code,Branch_Name,BranchKey from Branch_Master";
@@ -329,11 +327,11 @@ namespace AttendanceHandlerService
                 SqlDataReader dr = objSQLHelper.GetReaderBySQL(cnn, sqlqry);
                 while (dr.Read())
                 {
-                    tblTeminalInfo.Rows.Add(dr["Id"], dr["Branch_Name"], dr["Branch_Code"], dr["BranchKey"]);
+                    tblBranch.Rows.Add(dr["Id"], dr["Branch_Name"], dr["Branch_Code"], dr["BranchKey"]);
                 }
                 dr.Close();
                 objSQLHelper.CloseConnection(ref cnn);
-                return tblTeminalInfo;
+                return tblBranch;
             }
             catch (Exception ex)
             {
@@ -354,22 +352,22 @@ namespace AttendanceHandlerService
             SqlConnection cnn = objSQLHelper.OpenDatabaseConnection(connectionString);
             try
             {
-                DataTable tblTeminalInfo = new DataTable();
-                tblTeminalInfo.Columns.Add("BranchId", typeof(int));
-                tblTeminalInfo.Columns.Add("BranchName");
-                tblTeminalInfo.Columns.Add("BranchCode");
-                tblTeminalInfo.Columns.Add("BranchKey");
-                tblTeminalInfo.Columns.Add("RegionId", typeof(int));
+                DataTable tblBranch = new DataTable();
+                tblBranch.Columns.Add("BranchId", typeof(int));
+                tblBranch.Columns.Add("BranchName");
+                tblBranch.Columns.Add("BranchCode");
+                tblBranch.Columns.Add("BranchKey");
+                tblBranch.Columns.Add("RegionId", typeof(int));
                 string sqlqry;
                 sqlqry = "Select id,Branch_Code,Branch_Name,BranchKey,Region_Id from Branch_Master";
 
                 SqlDataReader dr = objSQLHelper.GetReaderBySQL(cnn, sqlqry);
                 while (dr.Read())
                 {
-                    tblTeminalInfo.Rows.Add(dr["id"], dr["Branch_Name"], dr["Branch_Code"], dr["BranchKey"], dr["Region_Id"]);
+                    tblBranch.Rows.Add(dr["id"], dr["Branch_Name"], dr["Branch_Code"], dr["BranchKey"], dr["Region_Id"]);
                 }
                 dr.Close();
-                return tblTeminalInfo;
+                return tblBranch;
             }
             catch (Exception ex)
             {
@@ -390,11 +388,11 @@ namespace AttendanceHandlerService
             SqlConnection cnn = objSQLHelper.OpenDatabaseConnection(connectionString);
             try
             {
-                DataTable tblTelegram = new DataTable();
-                tblTelegram.Columns.Add("RegionId", typeof(int));
-                tblTelegram.Columns.Add("RegionName");
-                tblTelegram.Columns.Add("RegionCode");
-                tblTelegram.Columns.Add("ParentId", typeof(int));
+                DataTable tblRegion = new DataTable();
+                tblRegion.Columns.Add("RegionId", typeof(int));
+                tblRegion.Columns.Add("RegionName");
+                tblRegion.Columns.Add("RegionCode");
+                tblRegion.Columns.Add("ParentId", typeof(int));
 
                 string sqlqry;
                 sqlqry = "Select id,RegionName,RegionCode,ParentId From Region";
@@ -402,10 +400,10 @@ namespace AttendanceHandlerService
                 SqlDataReader dr = objSQLHelper.GetReaderBySQL(cnn, sqlqry);
                 while (dr.Read())
                 {
-                    tblTelegram.Rows.Add(dr["id"], dr["RegionName"], dr["RegionCode"], dr["ParentId"]);
+                    tblRegion.Rows.Add(dr["id"], dr["RegionName"], dr["RegionCode"], dr["ParentId"]);
                 }
                 dr.Close();
-                return tblTelegram;
+                return tblRegion;
             }
             catch (Exception ex)
             {
@@ -458,7 +456,7 @@ namespace AttendanceHandlerService
             {
                 vErrFlag = true;
                 vErrLog = ex.Message;
-                objErr.GetErrorMessage(vErrLog, Convert.ToString(64));
+                objErr.GetErrorMessage(vErrLog, "64");
                 return string.Empty;
             }
         }
@@ -736,8 +734,8 @@ namespace AttendanceHandlerService
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
                 xmlDoc.AppendChild(xmldecl);
 
-                XmlElement xmlBranchList = xmlDoc.CreateElement("EmployeeMaster");
-                xmlDoc.AppendChild(xmlBranchList);
+                XmlElement xmlEmployeeList = xmlDoc.CreateElement("EmployeeMaster");
+                xmlDoc.AppendChild(xmlEmployeeList);
 
                 foreach (DataRow dr in tblEmployee.Rows)
                 {
@@ -785,7 +783,7 @@ namespace AttendanceHandlerService
                     EmpCode.InnerText = dr["EmpCode"].ToString();
                     Employee.AppendChild(EmpCode);
 
-                    xmlBranchList.AppendChild(Employee);
+                    xmlEmployeeList.AppendChild(Employee);
 
                 }
                 xmlDoc.Save(vPath + vFile);
@@ -813,8 +811,8 @@ namespace AttendanceHandlerService
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
                 xmlDoc.AppendChild(xmldecl);
 
-                XmlElement xmlBranchList = xmlDoc.CreateElement("DeviceMaster");
-                xmlDoc.AppendChild(xmlBranchList);
+                XmlElement xmlDeviceList = xmlDoc.CreateElement("DeviceMaster");
+                xmlDoc.AppendChild(xmlDeviceList);
 
                 foreach (DataRow dr in tblDevice.Rows)
                 {
@@ -841,7 +839,7 @@ namespace AttendanceHandlerService
                     MacNum.InnerText = dr["MacNum"].ToString();
                     Device.AppendChild(MacNum);
 
-                    xmlBranchList.AppendChild(Device);
+                    xmlDeviceList.AppendChild(Device);
 
                 }
                 xmlDoc.Save(vPath + vFile);
@@ -868,8 +866,8 @@ namespace AttendanceHandlerService
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
                 xmlDoc.AppendChild(xmldecl);
 
-                XmlElement xmlBranchList = xmlDoc.CreateElement("TemplateMaster");
-                xmlDoc.AppendChild(xmlBranchList);
+                XmlElement xmlTemplateList = xmlDoc.CreateElement("TemplateMaster");
+                xmlDoc.AppendChild(xmlTemplateList);
 
                 foreach (DataRow dr in tblTemplate.Rows)
                 {
@@ -892,7 +890,7 @@ namespace AttendanceHandlerService
                     DeviceType.InnerText = dr["DeviceType"].ToString();
                     Template.AppendChild(DeviceType);
 
-                    xmlBranchList.AppendChild(Template);
+                    xmlTemplateList.AppendChild(Template);
 
                 }
                 xmlDoc.Save(vPath + vFile);
@@ -919,8 +917,8 @@ namespace AttendanceHandlerService
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
                 xmlDoc.AppendChild(xmldecl);
 
-                XmlElement xmlBranchList = xmlDoc.CreateElement("RequestChange");
-                xmlDoc.AppendChild(xmlBranchList);
+                XmlElement xmlRequestList = xmlDoc.CreateElement("RequestChange");
+                xmlDoc.AppendChild(xmlRequestList);
 
                 foreach (DataRow dr in tblDUIDChangeRequest.Rows)
                 {
@@ -988,7 +986,7 @@ namespace AttendanceHandlerService
                     RequestType.InnerText = dr["RequestType"].ToString();
                     DUIDRequest.AppendChild(RequestType);
 
-                    xmlBranchList.AppendChild(DUIDRequest);
+                    xmlRequestList.AppendChild(DUIDRequest);
 
                 }
                 xmlDoc.Save(vPath + vFile);
@@ -1254,11 +1252,11 @@ namespace AttendanceHandlerService
             SqlConnection cnn = objSQLHelper.OpenDatabaseConnection(connectionString);
             try
             {
-                DataTable tblEmployee = new DataTable();
-                tblEmployee.Columns.Add("DUID", typeof(int));
-                tblEmployee.Columns.Add("FingerIndex", typeof(int));
-                tblEmployee.Columns.Add("FingerTemplateStr");
-                tblEmployee.Columns.Add("DeviceType");
+                DataTable tblTemplate = new DataTable();
+                tblTemplate.Columns.Add("DUID", typeof(int));
+                tblTemplate.Columns.Add("FingerIndex", typeof(int));
+                tblTemplate.Columns.Add("FingerTemplateStr");
+                tblTemplate.Columns.Add("DeviceType");
 
 
                 string sqlqry;
@@ -1267,10 +1265,10 @@ namespace AttendanceHandlerService
                 SqlDataReader dr = objSQLHelper.GetReaderBySQL(cnn, sqlqry);
                 while (dr.Read())
                 {
-                    tblEmployee.Rows.Add(dr["DUID"].ToString(), dr["FingerIndex"].ToString(), dr["FingerTemplateStr"].ToString(), dr["DeviceType"].ToString());
+                    tblTemplate.Rows.Add(dr["DUID"].ToString(), dr["FingerIndex"].ToString(), dr["FingerTemplateStr"].ToString(), dr["DeviceType"].ToString());
                 }
                 dr.Close();
-                return tblEmployee;
+                return tblTemplate;
             }
             catch (Exception ex)
             {
@@ -1331,13 +1329,13 @@ namespace AttendanceHandlerService
             String connectionString;
             connectionString = MConstr.tmSAASString(Convert.ToString(AccId));
             SqlConnection cnn = objSQLHelper.OpenDatabaseConnection(connectionString);
-            DataTable tblMachineInfo = new DataTable();
+            DataTable tblWorkPattern = new DataTable();
             try
             {
-                tblMachineInfo.Columns.Add("BranchId", typeof(int));
-                tblMachineInfo.Columns.Add("FIX", typeof(int));
-                tblMachineInfo.Columns.Add("Shift", typeof(int));
-                tblMachineInfo.Columns.Add("Variable", typeof(int));
+                tblWorkPattern.Columns.Add("BranchId", typeof(int));
+                tblWorkPattern.Columns.Add("FIX", typeof(int));
+                tblWorkPattern.Columns.Add("Shift", typeof(int));
+                tblWorkPattern.Columns.Add("Variable", typeof(int));
 
                 string sqlqry;
                 sqlqry = "Select Branch_Id,Fix,Shift,Variable From BranchWorkPattern Where Branch_Id='" + vBranchId + "'";
@@ -1345,10 +1343,10 @@ namespace AttendanceHandlerService
                 SqlDataReader dr = objSQLHelper.GetReaderBySQL(cnn, sqlqry);
                 while (dr.Read())
                 {
-                    tblMachineInfo.Rows.Add(dr["Branch_Id"].ToString(), dr["Fix"].ToString(), dr["Shift"].ToString(), dr["Variable"].ToString());
+                    tblWorkPattern.Rows.Add(dr["Branch_Id"].ToString(), dr["Fix"].ToString(), dr["Shift"].ToString(), dr["Variable"].ToString());
                 }
                 dr.Close();
-                return tblMachineInfo;
+                return tblWorkPattern;
             }
             catch (Exception ex)
             {
@@ -1490,22 +1488,22 @@ namespace AttendanceHandlerService
             SqlConnection cnn = objSQLHelper.OpenDatabaseConnection(connectionString);
             try
             {
-                DataTable tblEmployee = new DataTable();
-                tblEmployee.Columns.Add("RequestId", typeof(int));
-                tblEmployee.Columns.Add("EmpId", typeof(int));
-                tblEmployee.Columns.Add("EmpName");
-                tblEmployee.Columns.Add("EmpCode");
-                tblEmployee.Columns.Add("NewDUID", typeof(int));
-                tblEmployee.Columns.Add("Password");
-                tblEmployee.Columns.Add("DisplayName");
-                tblEmployee.Columns.Add("DeptId");
-                tblEmployee.Columns.Add("DeptName");
-                tblEmployee.Columns.Add("EnrollPattern");
-                tblEmployee.Columns.Add("FingerIndex", typeof(int));
-                tblEmployee.Columns.Add("Template");
-                tblEmployee.Columns.Add("BranchId", typeof(int));
-                tblEmployee.Columns.Add("UserId", typeof(int));
-                tblEmployee.Columns.Add("RequestType");
+                DataTable tblDUIDChangeRequest = new DataTable();
+                tblDUIDChangeRequest.Columns.Add("RequestId", typeof(int));
+                tblDUIDChangeRequest.Columns.Add("EmpId", typeof(int));
+                tblDUIDChangeRequest.Columns.Add("EmpName");
+                tblDUIDChangeRequest.Columns.Add("EmpCode");
+                tblDUIDChangeRequest.Columns.Add("NewDUID", typeof(int));
+                tblDUIDChangeRequest.Columns.Add("Password");
+                tblDUIDChangeRequest.Columns.Add("DisplayName");
+                tblDUIDChangeRequest.Columns.Add("DeptId");
+                tblDUIDChangeRequest.Columns.Add("DeptName");
+                tblDUIDChangeRequest.Columns.Add("EnrollPattern");
+                tblDUIDChangeRequest.Columns.Add("FingerIndex", typeof(int));
+                tblDUIDChangeRequest.Columns.Add("Template");
+                tblDUIDChangeRequest.Columns.Add("BranchId", typeof(int));
+                tblDUIDChangeRequest.Columns.Add("UserId", typeof(int));
+                tblDUIDChangeRequest.Columns.Add("RequestType");
 
 
                 string sqlqry;
@@ -1523,13 +1521,13 @@ namespace AttendanceHandlerService
                 SqlDataReader dr = objSQLHelper.GetReaderBySQL(cnn, sqlqry);
                 while (dr.Read())
                 {
-                    tblEmployee.Rows.Add(dr["id"], dr["EmpId"], dr["FirstName"] + " " + dr["LastName"], dr["Reference"], dr["NewDUID"],
+                    tblDUIDChangeRequest.Rows.Add(dr["id"], dr["EmpId"], dr["FirstName"] + " " + dr["LastName"], dr["Reference"], dr["NewDUID"],
                         dr["Password"], dr["DisplayName"], dr["Department_Id"], dr["Department"], dr["VerificationId"],
                         dr["FingerIndex"], dr["FingerTemplateStr"], dr["BranchId"], dr["UserId"], dr["Request_Type"]);
                 }
                 dr.Close();
                 objSQLHelper.CloseConnection(ref cnn);
-                return tblEmployee;
+                return tblDUIDChangeRequest;
             }
             catch (Exception ex)
             {
@@ -1894,11 +1892,11 @@ namespace AttendanceHandlerService
             SqlConnection cnn = objSQLHelper.OpenDatabaseConnection(connectionString);
             try
             {
-                DataTable tblBranch = new DataTable();
-                tblBranch.Columns.Add("DUID",typeof(int));
-                tblBranch.Columns.Add("FingerIndex",typeof(int));
-                tblBranch.Columns.Add("FingerTemp");
-                tblBranch.Columns.Add("DeviceType");
+                DataTable tblTemplate = new DataTable();
+                tblTemplate.Columns.Add("DUID",typeof(int));
+                tblTemplate.Columns.Add("FingerIndex",typeof(int));
+                tblTemplate.Columns.Add("FingerTemp");
+                tblTemplate.Columns.Add("DeviceType");
                 
                 string sqlqry;
                 sqlqry = "Select * from DownloadFIDTemplate Where DUID='" + vDUID + "' and BranchId='" + vBranchId + "'";
@@ -1906,10 +1904,10 @@ namespace AttendanceHandlerService
                 SqlDataReader dr = objSQLHelper.GetReaderBySQL(cnn, sqlqry);
                 while (dr.Read())
                 {
-                    tblBranch.Rows.Add(dr["DUID"],dr["FingerIndex"],dr["FingerTemplateStr"],dr["DeviceType"]);
+                    tblTemplate.Rows.Add(dr["DUID"],dr["FingerIndex"],dr["FingerTemplateStr"],dr["DeviceType"]);
                 }
                 dr.Close();
-                return tblBranch;
+                return tblTemplate;
             }
             catch (Exception ex)
             {
@@ -2554,8 +2552,8 @@ namespace AttendanceHandlerService
                 XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", null, null);
                 xmlDoc.AppendChild(xmldecl);
 
-                XmlElement xmlBranchList = xmlDoc.CreateElement("DeviceMaster");
-                xmlDoc.AppendChild(xmlBranchList);
+                XmlElement xmlDeviceList = xmlDoc.CreateElement("DeviceMaster");
+                xmlDoc.AppendChild(xmlDeviceList);
 
                 foreach (DataRow dr in tblDevice.Rows)
                 {
@@ -2586,7 +2584,7 @@ namespace AttendanceHandlerService
                     BranchId.InnerText = dr["BranchId"].ToString();
                     Device.AppendChild(BranchId);
 
-                    xmlBranchList.AppendChild(Device);
+                    xmlDeviceList.AppendChild(Device);
                 }
                 xmlDoc.Save(vPath + vFile);
                 return vPath + vFile;
@@ -2719,8 +2717,7 @@ namespace AttendanceHandlerService
                 sqlqry = "EXEC spGetTransferStatus '" + vHttId + "'";
                 String connectionString;
                 connectionString = MConstr.tmSAASString(Convert.ToString(vAccId));
-                string vTransStatus = Convert.ToString(objSQLHelper.GetExecuteScalarByCommand(connectionString, sqlqry));
-                return vTransStatus;
+                return Convert.ToString(objSQLHelper.GetExecuteScalarByCommand(connectionString, sqlqry));
             }
             catch (Exception ex)
             {
@@ -2736,7 +2733,7 @@ namespace AttendanceHandlerService
 
         internal static SqlParameter TextParam(string name, string value)
         {
-            return new SqlParameter(name, (object)value ?? string.Empty);
+            return new SqlParameter(name, value ?? string.Empty);
         }
 
         internal static SqlDataReader GetReaderWithParams(SqlConnection cnn, string sqlqry, params SqlParameter[] parameters)
