@@ -85,14 +85,14 @@ namespace AttendanceHandlerService
 
                 for (int i = 0; i < dtDUIDChgLog.Rows.Count; i++)
                 {
-                    // Columns are read by position: employee id, token id, new device id, old
-                    // device id. The query's column order must match.
+                    // Columns are read by position: employee id, old device id, new device id,
+                    // branch id. The query's column order must match.
                     int vEmployeeId = Convert.ToInt32(dtDUIDChgLog.Rows[i][0].ToString());
-                    int vEmpTokenId = Convert.ToInt32(dtDUIDChgLog.Rows[i][1].ToString());
+                    int vOldDUID = Convert.ToInt32(dtDUIDChgLog.Rows[i][1].ToString());
                     int vNewDUID = Convert.ToInt32(dtDUIDChgLog.Rows[i][2].ToString());
-                    int vOldDUID = Convert.ToInt32(dtDUIDChgLog.Rows[i][3].ToString());
+                    int vBranchId = Convert.ToInt32(dtDUIDChgLog.Rows[i][3].ToString());
 
-                    Boolean LogFlag = objDataHandler.StoreDUIDChangeLog(vEmployeeId, vOldDUID, vEmpTokenId, vNewDUID, vCommOn, vAccId);
+                    Boolean LogFlag = objDataHandler.StoreDUIDChangeLog(vEmployeeId, vBranchId, vOldDUID, vNewDUID, vCommOn, vAccId);
                     if (!LogFlag)
                     {
                         if (objDataHandler.ErrFlag)
@@ -117,9 +117,8 @@ namespace AttendanceHandlerService
                     }
 
 
-                    // The old device id is passed twice, once as the second argument and once as
-                    // the fourth.
-                    Boolean UDFlag = objDataHandler.UpdateDUIDTemp(vNewDUID, vOldDUID, vEmpTokenId, vOldDUID, vAccId);
+                    // The branch id is passed twice, as the new branch and as the old one.
+                    Boolean UDFlag = objDataHandler.UpdateDUIDTemp(vNewDUID, vBranchId, vOldDUID, vBranchId, vAccId);
                     if (!UDFlag)
                     {
                         if (objDataHandler.ErrFlag)

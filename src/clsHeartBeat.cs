@@ -64,8 +64,7 @@ namespace AttendanceHandlerService
             try
             {
                 ClearErrors();
-                DataTable tblGetHBQ = new DataTable();
-                tblGetHBQ = GetHBQ(vAccountId, vBranchId);
+                DataTable tblGetHBQ = GetHBQ(vAccountId, vBranchId);
                 if (tblGetHBQ == null)
                 {
                     // A null table with ErrFlag unset is still treated as a failure; the return is
@@ -163,13 +162,13 @@ namespace AttendanceHandlerService
             }
         }
 
-        private bool GenHBQNode(XmlDocument vDoc, XmlElement vDocHBType, DataTable tblHBQLog, int vAccountId, string vHBType)
+        private bool GenHBQNode(XmlDocument vDoc, XmlElement vDocQueueLog, DataTable tblHBQLog, int vAccountId, string vHBType)
         {
             foreach (DataRow vRow in tblHBQLog.Rows)
             {
                 XmlElement vDocInfo;
                 vDocInfo = vDoc.CreateElement("HBInfo");
-                vDocHBType.AppendChild(vDocInfo);
+                vDocQueueLog.AppendChild(vDocInfo);
                 XmlNode vDocEmpId;
                 vDocEmpId = vDoc.CreateElement("EmpId");
                 vDocEmpId.InnerText = vRow["EmpId"].ToString();
@@ -271,7 +270,7 @@ namespace AttendanceHandlerService
             return true;
         }
 
-        private bool GenDevHBQNode(XmlDocument vDoc, XmlElement vDocHBType, DataTable tblHBQLog, int vAccountId, string vHBType, int vHBTId)
+        private bool GenDevHBQNode(XmlDocument vDoc, XmlElement vDocQueueLog, DataTable tblHBQLog, int vAccountId, string vHBType, int vHBTId)
         {
             try
             {
@@ -282,7 +281,7 @@ namespace AttendanceHandlerService
                 {
                     XmlElement vDocInfo;
                     vDocInfo = vDoc.CreateElement("HBInfo");
-                    vDocHBType.AppendChild(vDocInfo);
+                    vDocQueueLog.AppendChild(vDocInfo);
                     XmlNode vDocReqType;
                     vDocReqType = vDoc.CreateElement("RequestType");
                     vDocReqType.InnerText = vRow["RequestType"].ToString();
@@ -313,8 +312,7 @@ namespace AttendanceHandlerService
                         vDocBranchId.InnerText = vRow["BranchId"].ToString();
                         vDocData.AppendChild(vDocBranchId);
 
-                        DataTable tblDevLog = new DataTable();
-                        tblDevLog = objDataHandler.GetDeviceEditLog(vHBTId, vAccountId);
+                        DataTable tblDevLog = objDataHandler.GetDeviceEditLog(vHBTId, vAccountId);
                         if (tblDevLog == null)
                         {
                             if (objDataHandler.ErrFlag)
@@ -437,8 +435,7 @@ namespace AttendanceHandlerService
                     }
                     else if (vRow["RequestType"].ToString() == "7" || vRow["RequestType"].ToString() == "8")
                     {
-                        DataTable tblAdminLog = new DataTable();
-                        tblAdminLog = objDataHandler.GetDeviceAdminLog(vHBTId, vAccountId);
+                        DataTable tblAdminLog = objDataHandler.GetDeviceAdminLog(vHBTId, vAccountId);
                         if (tblAdminLog == null)
                         {
                             if (objDataHandler.ErrFlag)
@@ -468,8 +465,7 @@ namespace AttendanceHandlerService
                     }
                     else if (vRow["RequestType"].ToString() == "5")
                     {
-                        DataTable tblAdminLog = new DataTable();
-                        tblAdminLog = objDataHandler.GetDelEmpDevUser(vHBTId, vAccountId);
+                        DataTable tblAdminLog = objDataHandler.GetDelEmpDevUser(vHBTId, vAccountId);
                         if (tblAdminLog == null)
                         {
                             if (objDataHandler.ErrFlag)
@@ -498,8 +494,7 @@ namespace AttendanceHandlerService
                     }
                     else if (vRow["RequestType"].ToString() == "4" || vRow["RequestType"].ToString() == "18")
                     {
-                        DataTable tblEnrollLog = new DataTable();
-                        tblEnrollLog = objDataHandler.GetDeviceEnrollLog(vHBTId, vAccountId);
+                        DataTable tblEnrollLog = objDataHandler.GetDeviceEnrollLog(vHBTId, vAccountId);
                         if (tblEnrollLog == null)
                         {
                             if (objDataHandler.ErrFlag)
@@ -532,8 +527,7 @@ namespace AttendanceHandlerService
                     }
                     else if (vRow["RequestType"].ToString() == "6")
                     {
-                        DataTable tblDeleteLog = new DataTable();
-                        tblDeleteLog = objDataHandler.GetDelDevUser(vHBTId, vAccountId);
+                        DataTable tblDeleteLog = objDataHandler.GetDelDevUser(vHBTId, vAccountId);
                         if (tblDeleteLog == null)
                         {
                             if (objDataHandler.ErrFlag)
@@ -557,8 +551,7 @@ namespace AttendanceHandlerService
                     }
                     else if (vRow["RequestType"].ToString() == "15") //Device User Template Enumaration
                     {
-                        DataTable tblTemplate = new DataTable();
-                        tblTemplate = objDataHandler.GetDeviceTemplate(Convert.ToInt32(vRow["BranchId"].ToString()), vAccountId);
+                        DataTable tblTemplate = objDataHandler.GetDeviceTemplate(Convert.ToInt32(vRow["BranchId"].ToString()), vAccountId);
                         if (tblTemplate == null)
                         {
                             if (objDataHandler.ErrFlag)
@@ -569,8 +562,7 @@ namespace AttendanceHandlerService
                             }
                             return false;
                         }
-                        DataTable tblDUID = new DataTable();
-                        tblDUID = objDataHandler.GetDistinctDUID(Convert.ToInt32(vRow["BranchId"].ToString()), vAccountId);
+                        DataTable tblDUID = objDataHandler.GetDistinctDUID(Convert.ToInt32(vRow["BranchId"].ToString()), vAccountId);
                         if (tblDUID == null)
                         {
                             if (objDataHandler.ErrFlag)
@@ -771,7 +763,7 @@ namespace AttendanceHandlerService
                     // "1". EmpName joins first and last name with a space, so "Ann" and a null
                     // last name give "Ann " with a trailing space. Status carries the transfer
                     // status tested in GenHBQNode.
-                    tblGetHBLog.Rows.Add(SQLReader["EmpId"], SQLReader["Reference"], SQLReader["FirstName"] + " " + SQLReader["LastName"], SQLReader["OldDUID"], SQLReader["DUID"], "1", SQLReader["DisplayName"], SQLReader["Old_BranchId"], SQLReader["New_BranchId"], SQLReader["Status"], SQLReader["Dept_Id"], SQLReader["Department"], SQLReader["TransferBy"]); ;
+                    tblGetHBLog.Rows.Add(SQLReader["EmpId"], SQLReader["Reference"], SQLReader["FirstName"] + " " + SQLReader["LastName"], SQLReader["OldDUID"], SQLReader["DUID"], "1", SQLReader["DisplayName"], SQLReader["Old_BranchId"], SQLReader["New_BranchId"], SQLReader["Status"], SQLReader["Dept_Id"], SQLReader["Department"], SQLReader["TransferBy"]);
                 }
                 SQLReader.Close();
                 objSQLHelper.CloseConnection(ref conn);
@@ -1009,16 +1001,16 @@ namespace AttendanceHandlerService
                     }
                     for (int j = 0; j < tblTrns.Rows.Count; j++)
                     {
-                        // Columns are read by position: 0 employee id, 1 branch id, 2 transfer id,
-                        // 3 employee's branch id.
-                        int vEmployeeId = Convert.ToInt32(tblTrns.Rows[j][0].ToString());
-                        int vBranchId = Convert.ToInt32(tblTrns.Rows[j][1].ToString());
-                        int vTransferId = Convert.ToInt32(tblTrns.Rows[j][2].ToString());
-                        int vEmpBranchId = Convert.ToInt32(tblTrns.Rows[j][3].ToString());
+                        // Columns are read by position: 0 old device user id, 1 new device user id,
+                        // 2 old branch id, 3 new branch id.
+                        int vOldDUID = Convert.ToInt32(tblTrns.Rows[j][0].ToString());
+                        int vNewDUID = Convert.ToInt32(tblTrns.Rows[j][1].ToString());
+                        int vOldBranchId = Convert.ToInt32(tblTrns.Rows[j][2].ToString());
+                        int vNewBranchId = Convert.ToInt32(tblTrns.Rows[j][3].ToString());
 
                         // Each row deletes before it updates. Rows handled before a failing one
                         // stay changed, since nothing here rolls them back.
-                        bool vDelete = objDataHandler.DeleteNewDUIDTemp(vBranchId, vEmpBranchId, vAccId);
+                        bool vDelete = objDataHandler.DeleteNewDUIDTemp(vNewDUID, vNewBranchId, vAccId);
                         if (vDelete == false)
                         {
                             if (objDataHandler.ErrFlag)
@@ -1029,7 +1021,7 @@ namespace AttendanceHandlerService
                             return false;
                         }
 
-                        bool vUpdate = objDataHandler.UpdateDUIDTemp(vBranchId, vEmpBranchId, vEmployeeId, vTransferId, vAccId);
+                        bool vUpdate = objDataHandler.UpdateDUIDTemp(vNewDUID, vNewBranchId, vOldDUID, vOldBranchId, vAccId);
                         if (vUpdate == false)
                         {
                             if (objDataHandler.ErrFlag)

@@ -40,21 +40,16 @@ public class clsProcessHelper
 	{
 		try
 		{
-			string vTransferDate=string.Empty;
-			string vTransferXML=string.Empty;
 			// Branches is a comma-separated id list, but later calls convert it to a single int,
 			// so those calls need exactly one branch id.
 			string xmlStr = Generate_BranchXml(Branches);
-			DataTable dt = new DataTable();
-			dt=objEmp.EmployeePopulateXML(xmlStr);//Gets an active Employee Details for the Selected Branch
+			DataTable dt=objEmp.EmployeePopulateXML(xmlStr);//Gets an active Employee Details for the Selected Branch
 			if(dt==null)
 			{
-				string StrTemp=objEmp.ErrorLog;
-				ObjError.GetErrorMessage(StrTemp,Convert.ToString(vAccountId));
+				ObjError.GetErrorMessage(objEmp.ErrorLog,Convert.ToString(vAccountId));
 			}
 			else
 			{
-				int rowindex = 1;
 				foreach (DataRow dr in dt.Rows)
 				{
 					// Each active employee is processed against the branch id from its own row,
@@ -64,8 +59,7 @@ public class clsProcessHelper
 				DataTable dtAux = objMBranch.GetBranchAuxEmp(Convert.ToInt32(Branches));
 				if(dtAux ==null)
 				{
-					string StrTemp=objMBranch.ErrorLog;
-					ObjError.GetErrorMessage(StrTemp,Convert.ToString(vAccountId));
+					ObjError.GetErrorMessage(objMBranch.ErrorLog,Convert.ToString(vAccountId));
 				}
 				else foreach (DataRow dr in dtAux.Rows)
 				{
@@ -75,15 +69,13 @@ public class clsProcessHelper
 					bool bAuxBranch=objVari.AuxBranchStart(Convert.ToUInt32(dr["EmpId"]), EndDate,Convert.ToInt32(dr["DUID"]) ,Convert.ToInt32(dr["BranchId"]));
 					if(bAuxBranch==false)
 					{
-						string StrTemp=objVari.ErrorLog;
-						ObjError.GetErrorMessage(StrTemp,Convert.ToString(vAccountId));
+						ObjError.GetErrorMessage(objVari.ErrorLog,Convert.ToString(vAccountId));
 					}
 				}
 				DataTable dtbranch = objBranch.GetBranchTSInfo(Convert.ToInt32(Branches));
 				if(dtbranch ==null)
 				{
-					string StrTemp=objBranch.ErrorLog;
-					ObjError.GetErrorMessage(StrTemp,Convert.ToString(vAccountId));
+					ObjError.GetErrorMessage(objBranch.ErrorLog,Convert.ToString(vAccountId));
 				}
 				// The 1900-01-01 value means "no timestamp", and stays when the branch query fails;
 				// when it returns several rows, the last row's values are the ones used.
@@ -104,15 +96,13 @@ public class clsProcessHelper
 						dtLastProcess=objBranch.GetBranchCreatedTS(Convert.ToInt32(Branches));	
 						if(dtLastProcess.ToString("yyyy-MM-dd")=="1900-01-01")
 						{
-							string StrTemp=objBranch.ErrorLog;
-							ObjError.GetErrorMessage(StrTemp,Convert.ToString(vAccountId));
+							ObjError.GetErrorMessage(objBranch.ErrorLog,Convert.ToString(vAccountId));
 						}
 					}
 					DataTable dt1=objEmp.GetTransferEmployee(dtLastProcess,dtLastDwnLd,Convert.ToInt32(Branches));
 					if(dt1==null)
 					{
-						string StrTemp=objEmp.ErrorLog;
-						ObjError.GetErrorMessage(StrTemp,Convert.ToString(vAccountId));
+						ObjError.GetErrorMessage(objEmp.ErrorLog,Convert.ToString(vAccountId));
 					}
 					else if(dt1.Rows.Count>0)
 					{
@@ -125,7 +115,7 @@ public class clsProcessHelper
 							// download date.
 							if(dtTransferDate.Date>dtLastDwnLd.Date)
 							{
-								bTrans=objPEIII.TransferStart(Convert.ToUInt32(id), Convert.ToDateTime(dtLastProcess), Convert.ToDateTime(dtLastDwnLd),Convert.ToInt32(Branches));
+								bTrans=objPEIII.TransferStart(Convert.ToUInt32(id), dtLastProcess, dtLastDwnLd,Convert.ToInt32(Branches));
 							}
 							else
 							{
@@ -137,12 +127,11 @@ public class clsProcessHelper
 								{
 									dtTransferDate=dtLastProcess.Date;
 								}
-								bTrans=objPEIII.TransferStart(Convert.ToUInt32(id), Convert.ToDateTime(dtLastProcess), Convert.ToDateTime(dtTransferDate),Convert.ToInt32(Branches));
+								bTrans=objPEIII.TransferStart(Convert.ToUInt32(id), dtLastProcess, dtTransferDate,Convert.ToInt32(Branches));
 							}
 							if(bTrans==false)
 							{
-								string StrTemp=objPEIII.ErrorLog;
-								ObjError.GetErrorMessage(StrTemp,Convert.ToString(vAccountId));
+								ObjError.GetErrorMessage(objPEIII.ErrorLog,Convert.ToString(vAccountId));
 							}
 						}
 					}
@@ -162,8 +151,7 @@ public class clsProcessHelper
 	private string Generate_BranchXml(string vStrId)
 	{
 		string[] strid;
-		string vstrMainId=vStrId;
-		strid = vstrMainId.Split(',');
+		strid = vStrId.Split(',');
 		int rowCount = strid.Length;
 		string strXmldata = "<Branch>";
 		for (int i = 0; i < rowCount ; i++)

@@ -58,8 +58,6 @@ namespace AttendanceHandlerService
 		{
 			string sPath="";
 			bool blnResult=false;
-			bool bRes=false;
-			string vLogStr=string.Empty;
 			try
 			{
 				// to write the Encrypted File
@@ -88,7 +86,7 @@ namespace AttendanceHandlerService
 					return false;
 				}
 				// to decrypt the file
-				blnResult=objEncryptor.DecryptFile(@EncFilePath, XmlFilepath);
+				blnResult=objEncryptor.DecryptFile(EncFilePath, XmlFilepath);
 				// The key and IV are captured even when decryption fails.
 				vKey=objEncryptor.sKey; 
 				vIV=objEncryptor.sIV;
@@ -119,12 +117,12 @@ namespace AttendanceHandlerService
 		/// </summary>
 		private bool UploadFile(byte[] f,string name)
 		{
-			MemoryStream s =null;
-			FileStream F=null;
+			MemoryStream MemByte =null;
+			FileStream fs=null;
 			string filename=null;			
 			try
 			{
-				s= new MemoryStream(f);
+				MemByte= new MemoryStream(f);
 				string baseDir = Path.GetFullPath(System.Web.Hosting.HostingEnvironment.MapPath("~/XMLFile/"));
 				// The trailing separator makes the prefix check match only paths inside the
 				// folder, not sibling folders whose names share the prefix.
@@ -146,18 +144,18 @@ namespace AttendanceHandlerService
 				{ 
 					System.IO.File.Delete(filename); 
 				} 
-				F = new System.IO.FileStream(filename, System.IO.FileMode.Create); 
-				s.WriteTo(F); 
-				s.Close(); 
-				F.Close(); 
-				F.Dispose(); 
+				fs = new System.IO.FileStream(filename, System.IO.FileMode.Create); 
+				MemByte.WriteTo(fs); 
+				MemByte.Close(); 
+				fs.Close(); 
+				fs.Dispose(); 
 				return true;
 			}
 			catch (Exception ex)
 			{
-				if(F!=null)
+				if(fs!=null)
 				{
-					F.Close();
+					fs.Close();
 				}
 				vErrFlag=true;
 				vErrLog=ex.Message;

@@ -21,8 +21,6 @@ namespace AttendanceHandlerService
         
         private string PubKeyFile = string.Empty;
         private string PriKeyFile = string.Empty;
-        private string pu = string.Empty;
-        private string pr = string.Empty;
         private string keyName = string.Empty;
 
         private byte[] svKey;
@@ -77,13 +75,11 @@ namespace AttendanceHandlerService
                 this.rsa.PersistKeyInCsp = true;
                 if (this.rsa.PublicOnly)
                 {
-                    pu = "Key: " + this.cspp.KeyContainerName + " - Public Only";
-                    return pu;
+                    return "Key: " + this.cspp.KeyContainerName + " - Public Only";
                 }
                 else
                 {
-                    pr = "Key: " + this.cspp.KeyContainerName + " - Full Key Pair";
-                    return pr;
+                    return "Key: " + this.cspp.KeyContainerName + " - Full Key Pair";
                 }
             }
             catch (Exception ex)
@@ -172,7 +168,6 @@ namespace AttendanceHandlerService
                 ClearErrors();
                 // false selects PKCS#1 v1.5 padding. DecryptFile must pass the same flag.
                 byte[] encryptKey = this.rsa.Encrypt(RMCrypto.Key, false);
-                string keyString = Encoding.Unicode.GetString(encryptKey);
 
                 byte[] LenK = new byte[4];
                 byte[] LenIV = new byte[4];
@@ -386,7 +381,6 @@ namespace AttendanceHandlerService
         /// </summary>
         public bool ImportPrivateKey(string kpath)
         {
-            string e1 = String.Empty;
             try
             {
                 ClearErrors();
