@@ -90,8 +90,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/AccountMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/AccountMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccID = "";
@@ -101,16 +101,16 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccID);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AccountMaster/UserName");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AccountMaster/UserName");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vUserNm = "";
                     else
                         vUserNm = xn.InnerText;
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AccountMaster/Password");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AccountMaster/Password");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vPWd = "";
@@ -231,8 +231,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccount = "";
@@ -242,16 +242,16 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccount);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/UserName");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/UserName");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vUserNm = "";
                     else
                         vUserNm = xn.InnerText;
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/Password");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/Password");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vPWd = "";
@@ -259,8 +259,8 @@ namespace AttendanceHandlerService
                         vPWd = xn.InnerText;
 
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -270,8 +270,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -349,8 +349,8 @@ namespace AttendanceHandlerService
                                     int DUID = 0;
                                     DateTime LogTS = new DateTime(1900, 01, 01, 00, 00, 00, 00);
 
-                                    AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/Log");
-                                    foreach (XmlNode xn in AccNode)
+                                    XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/Log");
+                                    foreach (XmlNode xn in XmlNodes)
                                     {
 
                                         if (xn.ChildNodes[0].InnerText == null)
@@ -404,8 +404,8 @@ namespace AttendanceHandlerService
                                 int DUID = 0;
                                 DateTime LogTS = new DateTime(1900, 01, 01, 00, 00, 00, 00);
 
-                                AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/Log");
-                                foreach (XmlNode xn in AccNode)
+                                XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/Log");
+                                foreach (XmlNode xn in XmlNodes)
                                 {
 
                                     if (xn.ChildNodes[0].InnerText == null)
@@ -501,8 +501,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccount = "";
@@ -512,16 +512,16 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccount);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/UserName");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/UserName");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vUserNm = "";
                     else
                         vUserNm = xn.InnerText;
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/Password");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/Password");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vPWd = "";
@@ -529,8 +529,8 @@ namespace AttendanceHandlerService
                         vPWd = xn.InnerText;
 
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -540,8 +540,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -614,8 +614,8 @@ namespace AttendanceHandlerService
                             string Template = "";
                             string password = "";
 
-                            AccNode = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/DownloadTemplate");
-                            foreach (XmlNode xn in AccNode)
+                            XmlNodes = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/DownloadTemplate");
+                            foreach (XmlNode xn in XmlNodes)
                             {
 
                                 if (xn.ChildNodes[0].InnerText == null)
@@ -1027,8 +1027,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/DeviceMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/DeviceMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccId = "";
@@ -1038,16 +1038,16 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccId);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DeviceMaster/UserName");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceMaster/UserName");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vUserNm = "";
                     else
                         vUserNm = xn.InnerText;
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DeviceMaster/Password");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceMaster/Password");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vPWd = "";
@@ -1055,8 +1055,8 @@ namespace AttendanceHandlerService
                         vPWd = xn.InnerText;
 
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DeviceMaster/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceMaster/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -1066,8 +1066,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DeviceMaster/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceMaster/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -1139,8 +1139,8 @@ namespace AttendanceHandlerService
                     string SrNo = "";
                     int DeviceTypeId = 0;
 
-                    AccNode = XmlLogDoc.SelectNodes("/DeviceMaster/Devices");
-                    foreach (XmlNode xn in AccNode)
+                    XmlNodes = XmlLogDoc.SelectNodes("/DeviceMaster/Devices");
+                    foreach (XmlNode xn in XmlNodes)
                     {
                         if (xn.ChildNodes[0].InnerText == null)
                             DeviceId = 0;
@@ -1287,8 +1287,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccount = "";
@@ -1298,16 +1298,16 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccount);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/UserName");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/UserName");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vUserNm = "";
                     else
                         vUserNm = xn.InnerText;
                 }
-                AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/Password");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/Password");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vPWd = "";
@@ -1315,8 +1315,8 @@ namespace AttendanceHandlerService
                         vPWd = xn.InnerText;
 
                 }
-                AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -1326,8 +1326,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -1400,8 +1400,8 @@ namespace AttendanceHandlerService
                             int vEmpId = 0;
                             int vDUID = 0;
 
-                            AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/Employees");
-                            foreach (XmlNode xn in AccNode)
+                            XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/Employees");
+                            foreach (XmlNode xn in XmlNodes)
                             {
                                 if (xn.ChildNodes[0].InnerText == null)
                                     vEmpId = 0;
@@ -1502,8 +1502,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccount = "";
@@ -1513,8 +1513,8 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccount);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -1524,8 +1524,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -1583,8 +1583,8 @@ namespace AttendanceHandlerService
                                 int DUID = 0;
                                 DateTime LogTS = new DateTime(1900, 01, 01, 00, 00, 00, 00);
 
-                                AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/Log");
-                                foreach (XmlNode xn in AccNode)
+                                XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/Log");
+                                foreach (XmlNode xn in XmlNodes)
                                 {
 
                                     if (xn.ChildNodes[0].InnerText == null)
@@ -1638,8 +1638,8 @@ namespace AttendanceHandlerService
                             int DUID = 0;
                             DateTime LogTS = new DateTime(1900, 01, 01, 00, 00, 00, 00);
 
-                            AccNode = XmlLogDoc.SelectNodes("/AttendanceLog/Log");
-                            foreach (XmlNode xn in AccNode)
+                            XmlNodes = XmlLogDoc.SelectNodes("/AttendanceLog/Log");
+                            foreach (XmlNode xn in XmlNodes)
                             {
 
                                 if (xn.ChildNodes[0].InnerText == null)
@@ -1799,8 +1799,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccount = "";
@@ -1810,8 +1810,8 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccount);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -1821,8 +1821,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -1965,8 +1965,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccount = "";
@@ -1976,16 +1976,16 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccount);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/UserName");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/UserName");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vUserNm = "";
                     else
                         vUserNm = xn.InnerText;
                 }
-                AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/Password");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/Password");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vPWd = "";
@@ -1993,8 +1993,8 @@ namespace AttendanceHandlerService
                         vPWd = xn.InnerText;
 
                 }
-                AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -2004,8 +2004,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -2079,8 +2079,8 @@ namespace AttendanceHandlerService
                             int Srno = 0;
                             int TMId = 0;
 
-                            AccNode = XmlLogDoc.SelectNodes("/EmployeeMaster/Employees");
-                            foreach (XmlNode xn in AccNode)
+                            XmlNodes = XmlLogDoc.SelectNodes("/EmployeeMaster/Employees");
+                            foreach (XmlNode xn in XmlNodes)
                             {
                                 if (xn.ChildNodes[0].InnerText == null)
                                     vEmpId = 0;
@@ -2478,9 +2478,9 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/AccountNo");
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/AccountNo");
 
-                foreach (XmlNode xn in AccNode)
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccount = "";
@@ -2490,9 +2490,9 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccount);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchId");
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchId");
 
-                foreach (XmlNode xn in AccNode)
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -2502,9 +2502,9 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchKey");
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchKey");
 
-                foreach (XmlNode xn in AccNode)
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -2553,8 +2553,8 @@ namespace AttendanceHandlerService
                 }
 
                 // Once an item has failed, its error stays the answer: a later success does not overwrite it.
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/CompletedRequest");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/CompletedRequest");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     int TransLogId = 0;
                     if (xn.ChildNodes[0].InnerText == null)
@@ -2677,8 +2677,8 @@ namespace AttendanceHandlerService
 
                 /* Store Transfer Conflict */
 
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/TransferConflict");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/TransferConflict");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     int TransLogId = 0;
                     if (xn.ChildNodes[0].InnerText == null)
@@ -2769,8 +2769,8 @@ namespace AttendanceHandlerService
                     }
 
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/UnCompletedRequest");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/UnCompletedRequest");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     int TransLogId = 0;
                     if (xn.ChildNodes[0].InnerText == null)
@@ -2981,8 +2981,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
 
                     if (xn.InnerText == null)
@@ -2993,8 +2993,8 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccount);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -3004,8 +3004,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -3057,8 +3057,8 @@ namespace AttendanceHandlerService
                     string Template = "";
                     string password = "";
 
-                    AccNode = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/DownloadTemplate");
-                    foreach (XmlNode xn in AccNode)
+                    XmlNodes = XmlLogDoc.SelectNodes("/DownloadTemplateMaster/DownloadTemplate");
+                    foreach (XmlNode xn in XmlNodes)
                     {
 
                         if (xn.ChildNodes[0].InnerText == null)
@@ -3182,8 +3182,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/AccountMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/AccountMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null) { vAccount = ""; File.Delete(OrgName); vErrFlag = true; vErrLog = "Invalid or Empty Account Number"; }
                     else
@@ -3192,23 +3192,23 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccount);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AccountMaster/UserName");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AccountMaster/UserName");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null) { vUserNm = ""; File.Delete(OrgName); vErrFlag = true; vErrLog = "Invalid or Empty User Name"; }
                     else
                         vUserNm = xn.InnerText;
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AccountMaster/Password");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AccountMaster/Password");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null) { vPWd = ""; File.Delete(OrgName); vErrFlag = true; vErrLog = "Invalid or Empty Password"; }
                     else
                         vPWd = xn.InnerText;
 
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AccountMaster/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AccountMaster/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null) { vBranchIdText = ""; File.Delete(OrgName); vErrFlag = true; vErrLog = "Invalid or Empty Branch"; }
                     else
@@ -3522,8 +3522,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/DeviceInformation/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/DeviceInformation/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccId = "";
@@ -3534,8 +3534,8 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                AccNode = XmlLogDoc.SelectNodes("/DeviceInformation/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceInformation/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -3545,8 +3545,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DeviceInformation/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceInformation/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -3598,7 +3598,7 @@ namespace AttendanceHandlerService
                 }
                 else
                 {
-                    AccNode = XmlLogDoc.SelectNodes("/DeviceInformation/Info");
+                    XmlNodes = XmlLogDoc.SelectNodes("/DeviceInformation/Info");
                     string DeviceId = string.Empty;
                     string VersionInfo = string.Empty;
                     string ConnectionStatus = string.Empty;
@@ -3608,7 +3608,7 @@ namespace AttendanceHandlerService
                     string TransacCount = string.Empty;
                     string UploadStatus = string.Empty;
                     string UTSID = string.Empty;
-                    foreach (XmlNode xn in AccNode)
+                    foreach (XmlNode xn in XmlNodes)
                     {
                         if (xn.ChildNodes[0].InnerText == null)
                             DeviceId = "";
@@ -3773,8 +3773,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/DeviceStatusInformation/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/DeviceStatusInformation/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccId = "";
@@ -3785,8 +3785,8 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                AccNode = XmlLogDoc.SelectNodes("/DeviceStatusInformation/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceStatusInformation/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -3796,8 +3796,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DeviceStatusInformation/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceStatusInformation/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -3805,8 +3805,8 @@ namespace AttendanceHandlerService
                         vBranchKey = xn.InnerText;
 
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DeviceStatusInformation/VersionInfo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceStatusInformation/VersionInfo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vVersion = "";
@@ -3872,8 +3872,8 @@ namespace AttendanceHandlerService
                     }
                     else
                     {
-                        AccNode = XmlLogDoc.SelectNodes("/DeviceStatusInformation/StatusLog");
-                        foreach (XmlNode xn in AccNode)
+                        XmlNodes = XmlLogDoc.SelectNodes("/DeviceStatusInformation/StatusLog");
+                        foreach (XmlNode xn in XmlNodes)
                         {
                             string DeviceId = string.Empty;
                             if (xn.ChildNodes[0].InnerText == null)
@@ -3986,8 +3986,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/DeviceMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/DeviceMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccId = "";
@@ -3998,8 +3998,8 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                AccNode = XmlLogDoc.SelectNodes("/DeviceMaster/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceMaster/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -4009,8 +4009,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DeviceMaster/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceMaster/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -4062,8 +4062,8 @@ namespace AttendanceHandlerService
                 }
                 else
                 {
-                    AccNode = XmlLogDoc.SelectNodes("/DeviceMaster/Devices");
-                    foreach (XmlNode xn in AccNode)
+                    XmlNodes = XmlLogDoc.SelectNodes("/DeviceMaster/Devices");
+                    foreach (XmlNode xn in XmlNodes)
                     {
                         string DevId = string.Empty;
                         if (xn.ChildNodes[0].InnerText == null)
@@ -4349,8 +4349,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccount = "";
@@ -4362,8 +4362,8 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -4374,8 +4374,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -4516,8 +4516,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/SuperLogs/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/SuperLogs/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccId = "";
@@ -4529,8 +4529,8 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                AccNode = XmlLogDoc.SelectNodes("/SuperLogs/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/SuperLogs/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -4541,8 +4541,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/SuperLogs/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/SuperLogs/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -4601,8 +4601,8 @@ namespace AttendanceHandlerService
                     string CompanyStatus = string.Empty;
                     DateTime ApplicationStartTS = new DateTime(1900, 01, 01, 00, 00, 00, 00);
                     DateTime ApplicationEndTS = new DateTime(1900, 01, 01, 00, 00, 00, 00);
-                    AccNode = XmlLogDoc.SelectNodes("/SuperLogs/Log");
-                    foreach (XmlNode xn in AccNode)
+                    XmlNodes = XmlLogDoc.SelectNodes("/SuperLogs/Log");
+                    foreach (XmlNode xn in XmlNodes)
                     {
                         if (xn.ChildNodes[0].InnerText == null)
                             ApplicationVersion = string.Empty;
@@ -4723,8 +4723,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/DeviceAdminLog/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/DeviceAdminLog/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccId = "";
@@ -4736,8 +4736,8 @@ namespace AttendanceHandlerService
                     }
                 }
 
-                AccNode = XmlLogDoc.SelectNodes("/DeviceAdminLog/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceAdminLog/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -4748,8 +4748,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/DeviceAdminLog/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/DeviceAdminLog/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -4803,8 +4803,8 @@ namespace AttendanceHandlerService
 
                     string LogId = string.Empty;
                     string LogTS = string.Empty;
-                    AccNode = XmlLogDoc.SelectNodes("/DeviceAdminLog/Adminlog");
-                    foreach (XmlNode xn in AccNode)
+                    XmlNodes = XmlLogDoc.SelectNodes("/DeviceAdminLog/Adminlog");
+                    foreach (XmlNode xn in XmlNodes)
                     {
                         if (xn.ChildNodes[0].InnerText == null)
                             LogId = string.Empty;
@@ -4906,8 +4906,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/AccountMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/AccountMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccID = "";
@@ -4917,16 +4917,16 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccID);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AccountMaster/UserName");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AccountMaster/UserName");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vUserNm = "";
                     else
                         vUserNm = xn.InnerText;
                 }
-                AccNode = XmlLogDoc.SelectNodes("/AccountMaster/Password");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/AccountMaster/Password");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vPWd = "";
@@ -5062,8 +5062,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccount = "";
@@ -5073,16 +5073,16 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccount);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/UserName");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/UserName");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vUserNm = "";
                     else
                         vUserNm = xn.InnerText;
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/Password");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/Password");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vPWd = "";
@@ -5090,8 +5090,8 @@ namespace AttendanceHandlerService
                         vPWd = xn.InnerText;
 
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -5101,8 +5101,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
@@ -5241,8 +5241,8 @@ namespace AttendanceHandlerService
                 XmlDocument XmlLogDoc = new XmlDocument();
                 XmlLogDoc.XmlResolver = null;
                 XmlLogDoc.Load(XMLFilePath);
-                XmlNodeList AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/AccountNo");
-                foreach (XmlNode xn in AccNode)
+                XmlNodeList XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/AccountNo");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vAccount = "";
@@ -5252,8 +5252,8 @@ namespace AttendanceHandlerService
                         vAccountId = Convert.ToInt32(vAccount);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchId");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchId");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchIdText = "";
@@ -5263,8 +5263,8 @@ namespace AttendanceHandlerService
                         vBranchId = Convert.ToInt32(xn.InnerText);
                     }
                 }
-                AccNode = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchKey");
-                foreach (XmlNode xn in AccNode)
+                XmlNodes = XmlLogDoc.SelectNodes("/BranchAccountMaster/BranchKey");
+                foreach (XmlNode xn in XmlNodes)
                 {
                     if (xn.InnerText == null)
                         vBranchKey = "";
