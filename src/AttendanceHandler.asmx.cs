@@ -1698,9 +1698,6 @@ namespace AttendanceHandlerService
         [WebMethod]
         public string GetLastDownloadTimeStamp(byte[] f)
         {
-            string RPK = "";
-            string XMLFilePath = string.Empty;
-
             try
             {
                 string vChkBA = CheckBranchAccount(f);
@@ -1734,8 +1731,6 @@ namespace AttendanceHandlerService
             }
             catch (Exception e)
             {
-                if (File.Exists(XMLFilePath)) File.Delete(XMLFilePath);
-                if (File.Exists(RPK)) File.Delete(RPK);
                 vErrFlag = true;
                 vErrLog = e.Message;
                 return vErrLog;
